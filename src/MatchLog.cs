@@ -821,7 +821,7 @@ namespace StraftatTournaments
             return o;
         }
 
-        private static ClientInstance ClientOf(PlayerHealth p)
+        internal static ClientInstance ClientOf(PlayerHealth p)
         {
             var pv = p != null ? p.GetComponent<PlayerValues>() : null;
             return pv != null ? pv.playerClient : null;
