@@ -374,7 +374,7 @@ namespace UnityEngine
         // What a player's keyboard and mouse do, for the host to call.
         public static void Press(KeyCode k) { if (held.Add(k)) down.Add(k); }
         public static void Release(KeyCode k) { if (held.Remove(k)) up.Add(k); }
-        internal static void EndFrame() { down.Clear(); up.Clear(); }
+        internal static void EndFrame() { down.Clear(); up.Clear(); InputSystem.Mouse.EndFrame(); }
     }
 
     public static class Cursor
