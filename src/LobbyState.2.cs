@@ -475,12 +475,6 @@ internal static class LobbyState
         }
     }
 
-    /// <summary>A player sent away from a spectator seat.</summary>
-    internal static void Turned(ulong steam)
-    {
-        if (!_told.Contains(steam)) Tell(steam);
-    }
-
     /// <summary>Said once per person rather than once per turn-away.</summary>
     private static void Tell(ulong steam)
     {

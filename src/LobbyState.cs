@@ -441,6 +441,12 @@ namespace StraftatTournaments {
             if (!_told.Contains(steam)) Tell(steam);
         }
 
+        /// <summary>A player sent away from a spectator seat.</summary>
+        internal static void Turned(ulong steam)
+        {
+            if (!_told.Contains(steam)) Tell(steam);
+        }
+
         /// <summary>
         /// Marks the member as reported before building the note and popup from their Steam name.
         /// </summary>

@@ -573,7 +573,7 @@ namespace StraftatTournaments
             {
                 ["format"] = "straftat-tournaments-match-log",
                 ["formatVersion"] = 1,
-                ["mod"] = Ids.Version,
+                ["mod"] = TournamentPlugin.Version,
                 ["game"] = Application.version,
             };
             o["match"] = new JObject
@@ -755,7 +755,7 @@ namespace StraftatTournaments
             // The signature covers the Steam ID, the match ID and a hash of the packed log, so any
             // change to one of them no longer matches it.
             var key = id + "|" + match + "|" + Sha(packed);
-            var body = new JObject { ["steam"] = id, ["pc"] = Ids.Pc, ["meta"] = meta, ["logz"] = packed, ["sig"] = Sign(key), ["v"] = Ids.Version };
+            var body = new JObject { ["steam"] = id, ["pc"] = Ids.Pc, ["meta"] = meta, ["logz"] = packed, ["sig"] = Sign(key), ["v"] = TournamentPlugin.Version };
 
             string file = null;
             // The file is named after the match, so saving the same match again replaces it. If it
@@ -866,6 +866,10 @@ namespace StraftatTournaments
                 return Hex(sh.ComputeHash(Encoding.UTF8.GetBytes(what)));
         }
 
-        internal static string Hex(byte[] b) { var s = new StringBuilder(b.Length * 2); foreach (var x in b) s.Append(x.ToString("x2")); return s.ToString(); }
+        internal static string Hex(byte[] b, int n = -1) { var s = new StringBuilder(b.Length * 2); foreach (var x in n < 0 ? b : b.Take(n)) s.Append(x.ToString("x2")); return s.ToString(); }
+
+        // A kept log's file name: the match id with anything a file name can't hold replaced.
+        private static string Safe(string match) =>
+            match == "" ? "match" : new string(match.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == '.' ? '_' : ch).ToArray());
     }
 }

@@ -87,7 +87,7 @@ internal static class MatchLogCode
                 // Only methods whose type, or one of its base types, has a name in AimTypes.
                 if (owner == null || !IsAimType(owner)) continue;
 
-                Patches info = Harmony.GetPatchInfo(method);
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
                 if (info == null) continue;
 
                 var mods  = new SortedSet<string>(StringComparer.Ordinal);

@@ -300,7 +300,7 @@ namespace StraftatTournaments
             // The version label starts 10 units after the title text's preferred width, so it sits
             // right behind the title whatever the font.
             float tw = title.GetPreferredValues(title.text).x;
-            UI.At(UI.Label(_window, ModInfo.Version, 18, UI.Dim,
+            UI.At(UI.Label(_window, TournamentPlugin.Version, 18, UI.Dim,
                 TextAlignmentOptions.Left).rectTransform, Pad + tw + 10, 25, 120, 40);
             UI.BtnAt(_window, "x", 20, Toggle, W - Pad - 40, 22, 40, 40);
 
@@ -468,8 +468,8 @@ namespace StraftatTournaments
             // An empty version is reported as missing the mod. A different version is labelled old
             // or newer by CompareVersions, followed by that version.
             if (mod == "") had = "no mod";
-            else if (mod != ModInfo.Version)
-                had = (LobbyState.CompareVersions(mod, ModInfo.Version) < 0 ? "old " : "newer ") + mod;
+            else if (mod != TournamentPlugin.Version)
+                had = (LobbyState.CompareVersions(mod, TournamentPlugin.Version) < 0 ? "old " : "newer ") + mod;
             if (had != "") team = team == "" ? had : team + ", " + had;
             // Right aligned at the row's end, clear of the name.
             var who = UI.Label(r, team, 16, had != "" ? UI.Txt : UI.Dim, TextAlignmentOptions.Right);

@@ -265,11 +265,11 @@ internal static class Patches
     }
 
     // the game builds the play deck from the map pool, so the bans go in it
-    private static void StartPrefix(SceneMotor __instance)
+    private static void StartPrefix(SceneMotor __instance, MethodBase __originalMethod)
     {
         try
         {
-            LobbyState.NewMatch();
+            LobbyState.NewMatch(__originalMethod.Name == nameof(SceneMotor.ServerRestartGameScene));
             LobbyState.ApplyBans(__instance);
         }
         catch (Exception e) { TournamentPlugin.LogErrorOnce(e); }

@@ -322,6 +322,8 @@ internal static class UI
         return (RectTransform)go.transform;
     }
 
+    internal static RectTransform At(Transform t, float x, float y, float w, float h) => At((RectTransform)t, x, y, w, h);
+
     internal static RectTransform At(RectTransform rt, float x, float y, float w, float h)
     {
         // The anchor and pivot are top-left, so y is measured downward and stored negated.
@@ -369,6 +371,14 @@ internal static class UI
         t.enableWordWrapping = true;
         t.overflowMode = TextOverflowModes.Ellipsis;
         t.raycastTarget = false;
+        return t;
+    }
+
+    internal static TextMeshProUGUI Label(Transform parent, string text, float size, Color c,
+        TextAlignmentOptions align, bool wrap)
+    {
+        var t = Label(parent, text, size, c, align);
+        t.enableWordWrapping = wrap;
         return t;
     }
 
@@ -423,6 +433,14 @@ internal static class UI
 
     // a button: Default puts the color at 0.14 behind it, filled it IS the color and its text
     // wears OnFill
+    internal static Button BtnAt(Transform parent, string text, float size, UnityAction onClick,
+        float x, float y, float w, float h, bool filled = false)
+    {
+        var b = Btn(parent, text, size, onClick, filled);
+        At(b.transform, x, y, w, h);
+        return b;
+    }
+
     internal static Button Btn(Transform parent, string text, float size, UnityAction onClick, bool filled = false)
     {
         var img = Panel(parent, filled ? Txt : Tint(0.14f), RoundSmall);

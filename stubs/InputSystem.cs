@@ -67,6 +67,15 @@ namespace UnityEngine.InputSystem
         internal static void EndFrame() => current.delta.value = Vector2.zero;
     }
 
+    // A bound action: pressed this frame, or a held value (a key, a stick, WASD).
+    public class InputAction
+    {
+        public object Value;
+        public bool Performed;
+        public bool WasPerformedThisFrame() => Performed;
+        public T ReadValue<T>() where T : struct => Value is T t ? t : default;
+    }
+
     public static class InputSystem
     {
         public static event Action<InputEventPtr, InputDevice> onEvent;

@@ -161,6 +161,8 @@ namespace FishNet.Connection
         static int next;
         public readonly int ClientId = next++;
         public bool IsActive = true;
+        public string Address = "";
+        public string GetAddress() => Address;
         public readonly List<string> Told = new List<string>();
         public void Disconnect(bool immediately) { IsActive = false; Told.Add("disconnected"); }
         public override string ToString() => "connection " + ClientId;

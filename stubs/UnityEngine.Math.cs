@@ -158,6 +158,8 @@ namespace UnityEngine
         public static string ToHtmlStringRGB(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2"); }
     }
 
+    public enum Space { World, Self }
+
     public class Transform : Component, System.Collections.IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
@@ -170,6 +172,10 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => eulerAngles; set => eulerAngles = value; }
         public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * new Vector3(1, 0, 0);
+        public void Translate(Vector3 by, Space space) => position += space == Space.World ? by : rotation * by;
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * new Vector3(p.x * localScale.x, p.y * localScale.y, p.z * localScale.z);
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => children.Count;

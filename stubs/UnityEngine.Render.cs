@@ -59,6 +59,7 @@ namespace UnityEngine
         public Texture2D(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
         public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { }
         public void SetPixels32(Color32[] p) => pixels = p;
+        public void LoadRawTextureData(byte[] d) { for (int i = 0; i < pixels.Length && i * 4 + 3 < d.Length; i++) pixels[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]); }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public Color32[] GetPixels32() => pixels;
         public void Apply() { }
@@ -171,6 +172,8 @@ namespace UnityEngine
         public Vector2 CalcSize(GUIContent c) => new Vector2((c.text ?? "").Length * Math.Max(fontSize, 12) * 0.55f, Math.Max(fontSize, 12) * 1.3f);
         public float CalcHeight(GUIContent c, float width) => CalcSize(c).y * Math.Max(1, (int)Math.Ceiling(CalcSize(c).x / Math.Max(1f, width)));
     }
+    public static class SystemInfo { public static bool graphicsUVStartsAtTop = true; }
+
     public class GUIContent
     {
         public string text;
@@ -200,6 +203,7 @@ namespace UnityEngine
         static void Draw(string what, Rect r) { if (Event.current?.type == EventType.Repaint) Drawn.Add(what + " at " + r); }
         public static void Label(Rect r, string text) => Draw("label \"" + text + "\"", r);
         public static void Label(Rect r, string text, GUIStyle s) => Label(r, text);
+        public static void Label(Rect r, GUIContent c, GUIStyle s) => Label(r, c.text);
         public static void DrawTexture(Rect r, Texture t) => Draw("texture " + t?.name, r);
         public static void DrawTexture(Rect r, Texture t, ScaleMode m) => DrawTexture(r, t);
         public static bool Button(Rect r, string text, GUIStyle s = null)

@@ -222,8 +222,18 @@ namespace UnityEngine.UI
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true, inertia = true;
         public MovementType movementType = MovementType.Elastic;
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public Scrollbar verticalScrollbar;
+        public ScrollbarVisibility verticalScrollbarVisibility;
         public float scrollSensitivity = 1f, verticalNormalizedPosition = 1f;
         public void OnScroll(PointerEventData e) { if (vertical && content) content.anchoredPosition += new Vector2(0, -e.scrollDelta.y * scrollSensitivity); }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public Direction direction;
+        public RectTransform handleRect;
     }
 
     public class CanvasScaler : UIBehaviour
