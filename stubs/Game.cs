@@ -337,10 +337,13 @@ public class Weapon : NetworkBehaviour
     public WeaponBehaviour behaviour = new WeaponBehaviour();
     public int currentAmmo = 10;
     public void Fire() => currentAmmo--;
-    public void GiveDamage(float damageToGive, PlayerHealth enemyHealth, string name) =>
+    public virtual void GiveDamage(float damageToGive, PlayerHealth enemyHealth, string name) =>
         enemyHealth.sync___set_value_health(enemyHealth.health - damageToGive, true);
 }
-public class Gun : Weapon { }
+public class Gun : Weapon
+{
+    public override void GiveDamage(float damageToGive, PlayerHealth enemyHealth, string name) => base.GiveDamage(damageToGive, enemyHealth, name);
+}
 
 public class KillCam : MonoBehaviour
 {

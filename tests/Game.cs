@@ -1,0 +1,31 @@
+// The world every test runs in: the game's managers and the plugin, loaded once as the host does.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using StraftatTournaments;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class World
+{
+    static bool _up;
+    public static void Up()
+    {
+        if (_up) return;
+        _up = true;
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "st-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("STRAFTAT_WEB_BASE", "http://127.0.0.1:9");
+        Chainloader.PluginInfos["kestrel.straftat.modmenu"] = new PluginInfo();
+        var game = new GameObject("game");
+        foreach (var t in new[] { typeof(PauseManager), typeof(Settings), typeof(SteamLobby), typeof(MapsManager),
+                     typeof(MapSelection), typeof(SceneMotor), typeof(ScoreManager), typeof(GameManager), typeof(WeaponRemapper) })
+            game.AddComponent(t);
+        new GameObject("plugin").AddComponent<TournamentPlugin>();
+        Frames(2);
+    }
+    public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
+    public static void Key(KeyCode k) { Input.Press(k); Engine.Frame(); Input.Release(k); Engine.Frame(); }
+}

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using ModMenu.Api;
+using StraftatTournaments;
+using UnityEngine;
+using Xunit;
+
+public class JobTests
+{
+    public JobTests() => World.Up();
+
+    [Fact]
+    public void StartBindsSettingsAndHidesAllButThePanelKeyInTheModMenu()
+    {
+        Assert.Equal("2v2", TournamentPlugin.Pool.Value);
+        Assert.Equal(KeyCode.F6, TournamentPlugin.PanelKey.Value);
+        Assert.Equal(0, TournamentPlugin.SpectatorSlots.Value);
+        var cfg = File.ReadAllText(Directory.GetFiles(Paths.ConfigPath).Single());
+        Assert.Contains("Spectator Box Spot", cfg);
+        Assert.DoesNotContain(ModMenuCustomisation.Hidden, e => e.Definition.Key == "Panel Key");
+        Assert.Equal(3, ModMenuCustomisation.Hidden.Count);
+    }
+
+    [Fact]
+    public void PanelKeyOpensAndClosesThePanelButNotWhileChatting()
+    {
+        var pm = PauseManager.Instance;
+        pm.pause = false;
+        pm.chatting = true;
+        World.Key(KeyCode.F6);
+        Assert.False(Panel.IsOpen);
+        pm.chatting = false;
+        World.Key(KeyCode.F6);
+        Assert.True(Panel.IsOpen);
+        Assert.True(pm.pause);
+        World.Key(KeyCode.F6);
+        Assert.False(Panel.IsOpen);
+        Assert.False(pm.pause);
+    }
+
+    [Fact]
+    public void PopupSaysForEightSeconds()
+    {
+        Popup.Say("Map bans", "your turn");
+        World.Frames(2);
+        Assert.True(Shown("your turn"));
+        Time.Pass(9);
+        World.Frames(2);
+        Assert.False(Shown("your turn"));
+    }
+
+    static bool Shown(string text) =>
+        Object.FindObjectsOfType<TMPro.TMP_Text>().Any(t => t.text == text && t.gameObject.activeInHierarchy);
+
+    [Fact]
+    public void SpectatorsAreLeftOutOfTeamsAndAliveCount()
+    {
+        var sm = ScoreManager.Instance;
+        var spec = new GameObject("spec").AddComponent<ClientInstance>();
+        spec.PlayerId = 4; spec.PlayerSteamID = 77;
+        ClientInstance.playerInstances[4] = spec;
+        LobbyState.Spectators.Add(77);
+        try
+        {
+            sm.SetTeam(0, 0); sm.SetTeam(4, 0);
+            Assert.Equal(new[] { 0 }, sm.GetPlayerIdsForTeam(0));
+            GameManager.Instance.alivePlayers.AddRange(new[] { 0, 4 });
+            GameManager.Instance.GetAliveTeams();
+            Assert.DoesNotContain(4, GameManager.Instance.alivePlayers);
+        }
+        finally
+        {
+            LobbyState.Spectators.Clear();
+            ClientInstance.playerInstances.Clear();
+            GameManager.Instance.alivePlayers.Clear();
+        }
+    }
+}
