@@ -155,9 +155,10 @@ public class MapsManager : MonoBehaviour
 {
     public class Playlist { public string Name; public string[] Maps; }
     public static MapsManager Instance;
-    public List<Playlist> Playlists = new List<Playlist>();
+    // The player's own playlist, and the game's maps.
+    public List<Playlist> Playlists = new List<Playlist> { new Playlist { Name = "my maps", Maps = new[] { "Castle", "Dock", "Mill" } } };
     public int activePlaylistIndex = -1;
-    public Dictionary<string, int> allMapsDict = new Dictionary<string, int>();
+    public Dictionary<string, int> allMapsDict = new Dictionary<string, int> { ["Castle"] = 0, ["Dock"] = 1, ["Mill"] = 2, ["Tower"] = 3 };
     public int Saves;
     void Awake() => Instance = this;
     public void AddPlaylistWithoutUpdate(string[] maps, string name) => Playlists.Add(new Playlist { Name = name, Maps = maps });

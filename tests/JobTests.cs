@@ -77,3 +77,43 @@ public class JobTests
         }
     }
 }
+
+public class PageTests
+{
+    public PageTests() => World.Up();
+
+    static string Code(string json)
+    {
+        var ms = new System.IO.MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress))
+            gz.Write(System.Text.Encoding.UTF8.GetBytes(json));
+        return System.Convert.ToBase64String(ms.ToArray()).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+    }
+
+    [Fact]
+    public void TournamentPageGivesStatusAndPutsThePoolInThePicker()
+    {
+        using var web = new Web();
+        var playlist = Code("{\"name\":\"Winter Cup\",\"maps\":[\"Castle\",\"Dock\"]}");
+        web.Body = "{\"live\":true,\"updated\":5,\"pools\":{\"2v2\":{\"playlist\":{\"code\":\"" + playlist + "\"}}}}";
+        Updater.Status = "";
+        Updater.CheckNow();
+        Assert.True(Web.Until(() => Updater.Status != ""));
+        Assert.Equal("up to date", Updater.Status);
+        Assert.Equal("Winter Cup", Updater.PlaylistName);
+        Assert.Equal(2, Updater.PlaylistMaps);
+        Assert.True(Web.Until(() => MapsManager.Instance.Playlists.Exists(p => Updater.IsOurs(p.Name))));
+
+        web.Body = "not json";
+        Updater.Status = "";
+        Updater.CheckNow();
+        Assert.True(Web.Until(() => Updater.Status != ""));
+        Assert.Equal("cymerio.com sent something unexpected", Updater.Status);
+
+        web.Code = 500;
+        Updater.Status = "";
+        Updater.CheckNow();
+        Assert.True(Web.Until(() => Updater.Status != ""));
+        Assert.Equal("couldn't reach cymerio.com, try again later", Updater.Status);
+    }
+}
