@@ -117,3 +117,53 @@ public class PageTests
         Assert.Equal("couldn't reach cymerio.com, try again later", Updater.Status);
     }
 }
+
+public class SeatTests
+{
+    public SeatTests() => World.Up();
+
+    [Fact]
+    public void HostSeatsASpectatorWithTheModAndSendsAwayOneWithout()
+    {
+        const ulong lobbyId = 900, withMod = 501, without = 502;
+        var me = Steamworks.SteamUser.Me;
+        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = me };
+        foreach (var m in new[] { me, withMod, without }) Steamworks.SteamMatchmaking.Join(lobbyId, m);
+        Steamworks.SteamMatchmaking.SetMemberData(lobbyId, withMod, "brarafen_t_mod", TournamentPlugin.Version);
+        var lobby = SteamLobby.Instance;
+        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId; lobby.maxPlayers = 1;
+        FishNet.InstanceFinder.IsServer = true;
+        TournamentPlugin.SpectatorSlots.Value = 2;
+        var host = new GameObject("host").AddComponent<ClientInstance>();
+        host.PlayerSteamID = me;
+        ClientInstance.playerInstances[0] = host;
+        try
+        {
+            var a = Joiner(withMod);
+            host.SetSyncValues(a);
+            Assert.Same(a.GetComponent<ClientInstance>(), ClientInstance.playerInstances[4]);
+            Assert.True(LobbyState.IsSpectator(withMod));
+
+            var b = Joiner(without);
+            host.SetSyncValues(b);
+            Assert.Contains("Spectating this lobby needs the Straftat Tournaments mod", b.Owner.Told);
+            Assert.Contains("sent away from a spectator seat", LobbyState.Note);
+            Assert.Equal(2, ClientInstance.playerInstances.Count);
+        }
+        finally
+        {
+            ClientInstance.playerInstances.Clear();
+            LobbyState.Spectators.Clear();
+            TournamentPlugin.SpectatorSlots.Value = 0;
+            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.maxPlayers = 4;
+            FishNet.InstanceFinder.IsServer = false;
+        }
+    }
+
+    static FishNet.Object.NetworkObject Joiner(ulong steam)
+    {
+        var o = new GameObject("joiner").AddComponent<FishNet.Object.NetworkObject>();
+        o.Owner = new FishNet.Connection.NetworkConnection { Address = steam.ToString() };
+        return o;
+    }
+}
