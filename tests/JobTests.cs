@@ -167,3 +167,60 @@ public class SeatTests
         return o;
     }
 }
+
+public class HostActionTests
+{
+    public HostActionTests() => World.Up();
+
+    [Fact]
+    public void MapPoolSwitchesOnlyForTheHostInALobby()
+    {
+        const ulong lobbyId = 901;
+        var lobby = SteamLobby.Instance;
+        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = 42 };
+        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
+        try
+        {
+            Updater.SwapPool();
+            Assert.Equal("2v2", TournamentPlugin.Pool.Value);
+            Steamworks.SteamMatchmaking.Lobbies[lobbyId].Owner = Steamworks.SteamUser.Me;
+            Updater.SwapPool();
+            Assert.Equal("1v1", TournamentPlugin.Pool.Value);
+            Assert.Equal("1v1", Steamworks.SteamMatchmaking.GetLobbyData(new Steamworks.CSteamID(lobbyId), "brarafen_t_pool"));
+        }
+        finally
+        {
+            TournamentPlugin.Pool.Value = "2v2";
+            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
+        }
+    }
+
+    [Fact]
+    public void BanAsksFirstThenBansOnASecondPressWithinThreeSeconds()
+    {
+        const ulong lobbyId = 902, other = 601;
+        var lobby = SteamLobby.Instance;
+        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = Steamworks.SteamUser.Me };
+        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
+        var c = new GameObject("other").AddComponent<ClientInstance>();
+        c.PlayerSteamID = other; c.PlayerId = 1; c.Owner = new FishNet.Connection.NetworkConnection();
+        ClientInstance.playerInstances[1] = c;
+        var ban = typeof(Panel).GetMethod("Ban", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        try
+        {
+            ban.Invoke(null, new object[] { other });
+            Assert.Empty(lobby.Bans);
+            Time.Pass(4);
+            ban.Invoke(null, new object[] { other });
+            Assert.Empty(lobby.Bans);
+            ban.Invoke(null, new object[] { other });
+            Assert.Equal(new[] { other }, lobby.Bans);
+            Assert.Contains("You've been banned from that lobby", c.Owner.Told);
+        }
+        finally
+        {
+            ClientInstance.playerInstances.Clear();
+            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.Bans.Clear();
+        }
+    }
+}
