@@ -396,3 +396,16 @@ public class VictoryMenu : MonoBehaviour
     List<ulong> playersThatCanRequestARestart = new List<ulong>();
     void Start() { foreach (var c in ClientInstance.playerInstances.Values) if (c != null) playersThatCanRequestARestart.Add(c.PlayerSteamID); }
 }
+
+// The main menu as the game starts it: one object holding the managers.
+public static class MainMenu
+{
+    public static GameObject Create()
+    {
+        var game = new GameObject("game");
+        foreach (var t in new[] { typeof(PauseManager), typeof(Settings), typeof(SteamLobby), typeof(MapsManager),
+                     typeof(MapSelection), typeof(SceneMotor), typeof(ScoreManager), typeof(GameManager), typeof(WeaponRemapper) })
+            game.AddComponent(t);
+        return game;
+    }
+}

@@ -19,10 +19,7 @@ public class World
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "st-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("STRAFTAT_WEB_BASE", "http://127.0.0.1:9");
         Chainloader.PluginInfos["kestrel.straftat.modmenu"] = new PluginInfo();
-        var game = new GameObject("game");
-        foreach (var t in new[] { typeof(PauseManager), typeof(Settings), typeof(SteamLobby), typeof(MapsManager),
-                     typeof(MapSelection), typeof(SceneMotor), typeof(ScoreManager), typeof(GameManager), typeof(WeaponRemapper) })
-            game.AddComponent(t);
+        MainMenu.Create();
         new GameObject("plugin").AddComponent<TournamentPlugin>();
         Frames(2);
     }

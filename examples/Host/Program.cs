@@ -17,10 +17,7 @@ static class Host
         Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "straftat-config");
         if (args.Contains("--modmenu"))
             Chainloader.PluginInfos["kestrel.straftat.modmenu"] = new PluginInfo();
-        var game = new GameObject("game");
-        foreach (var t in new[] { typeof(PauseManager), typeof(Settings), typeof(SteamLobby), typeof(MapsManager),
-                     typeof(MapSelection), typeof(SceneMotor), typeof(ScoreManager), typeof(GameManager), typeof(WeaponRemapper) })
-            game.AddComponent(t);
+        MainMenu.Create();
         new GameObject("plugin").AddComponent<TournamentPlugin>();
         var lines = args.Length > 1 ? File.ReadAllLines(args[1]) : new[] { "frames 10", "print" };
         foreach (var raw in lines)
