@@ -870,6 +870,6 @@ namespace StraftatTournaments
 
         // A kept log's file name: the match id with anything a file name can't hold replaced.
         private static string Safe(string match) =>
-            match == "" ? "match" : new string(match.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == '.' ? '_' : ch).ToArray());
+            match == "" ? "match" : new string(match.Select(ch => char.IsLetterOrDigit(ch) || ch == '-' ? ch : '_').ToArray());
     }
 }

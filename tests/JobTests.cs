@@ -98,8 +98,7 @@ public class PageTests
         web.Body = "{\"live\":true,\"updated\":5,\"pools\":{\"2v2\":{\"playlist\":{\"code\":\"" + playlist + "\"}}}}";
         Updater.Status = "";
         Updater.CheckNow();
-        Assert.True(Web.Until(() => Updater.Status != ""));
-        Assert.Equal("up to date", Updater.Status);
+        Assert.True(Web.Until(() => Updater.Status == "up to date"));
         Assert.Equal("Winter Cup", Updater.PlaylistName);
         Assert.Equal(2, Updater.PlaylistMaps);
         Assert.True(Web.Until(() => MapsManager.Instance.Playlists.Exists(p => Updater.IsOurs(p.Name))));
@@ -107,14 +106,12 @@ public class PageTests
         web.Body = "not json";
         Updater.Status = "";
         Updater.CheckNow();
-        Assert.True(Web.Until(() => Updater.Status != ""));
-        Assert.Equal("cymerio.com sent something unexpected", Updater.Status);
+        Assert.True(Web.Until(() => Updater.Status == "cymerio.com sent something unexpected"));
 
         web.Code = 500;
         Updater.Status = "";
         Updater.CheckNow();
-        Assert.True(Web.Until(() => Updater.Status != ""));
-        Assert.Equal("couldn't reach cymerio.com, try again later", Updater.Status);
+        Assert.True(Web.Until(() => Updater.Status == "couldn't reach cymerio.com, try again later"));
     }
 }
 
@@ -222,5 +219,43 @@ public class HostActionTests
             ClientInstance.playerInstances.Clear();
             lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.Bans.Clear();
         }
+    }
+}
+
+public class MatchLogTests
+{
+    public MatchLogTests() => World.Up();
+
+    static string Send(string match)
+    {
+        var send = typeof(TournamentPlugin).Assembly.GetType("StraftatTournaments.MatchLog")
+            .GetMethod("Send", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var dir = Path.Combine(Paths.ConfigPath, "StraftatTournaments-unsent");
+        TournamentPlugin.I.StartCoroutine((System.Collections.IEnumerator)send.Invoke(null,
+            new object[] { match, new Newtonsoft.Json.Linq.JObject { ["match"] = match }, "H4sIAAAAAAAAA0tMSgYAwkEkNQMAAAA=" }));
+        World.Frames(1);
+        return Directory.GetFiles(dir).SingleOrDefault();
+    }
+
+    [Fact]
+    public void KeptLogIsPostedAndDeletedWhenAcceptedOrRefusedAndKeptOnServerError()
+    {
+        using var web = new Web();
+        web.Code = 503;
+        var file = Send("m/1:x");
+        Assert.Equal("m_1_x.json", Path.GetFileName(file));
+        Assert.True(Web.Until(() => web.Posted.Count == 1));
+        World.Frames(3);
+        Assert.True(File.Exists(file));
+        Assert.Contains("\"logz\"", web.Posted[0]);
+
+        web.Code = 400;
+        Send("m/1:x");
+        Assert.True(Web.Until(() => !File.Exists(file)));
+
+        web.Code = 200;
+        file = Send("m2");
+        Assert.True(Web.Until(() => !File.Exists(file)));
+        Assert.Equal(3, web.Posted.Count);
     }
 }
