@@ -322,6 +322,10 @@ namespace UnityEngine
                 b.routines.RemoveAll(c => c.done);
             }
             foreach (var b in All<MonoBehaviour>(false).ToList()) if (b && b.isActiveAndEnabled) Call(b, "LateUpdate");
+            // IMGUI: one repaint a frame, what it draws kept in GUI.Drawn.
+            GUI.Drawn.Clear();
+            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+            foreach (var b in All<MonoBehaviour>(false).ToList()) if (b && b.isActiveAndEnabled) Call(b, "OnGUI");
             Application.BeforeRender();
             Input.EndFrame();
         }

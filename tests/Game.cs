@@ -1,6 +1,7 @@
 // The world every test runs in: the game's managers and the plugin, loaded once as the host does.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using StraftatTournaments;
@@ -20,8 +21,13 @@ public class World
         Environment.SetEnvironmentVariable("STRAFTAT_WEB_BASE", "http://127.0.0.1:9");
         Chainloader.PluginInfos["kestrel.straftat.modmenu"] = new PluginInfo();
         MainMenu.Create();
-        new GameObject("plugin").AddComponent<TournamentPlugin>();
-        Frames(2);
+        // The package list names a newer version, so the update notice is made at start.
+        using (var web = new Web { Body = "{\"latest\":{\"version_number\":\"1.7.0\"}}" })
+        {
+            var plugin = new GameObject("plugin");
+            plugin.AddComponent<TournamentPlugin>();
+            Web.Until(() => plugin.GetComponents<Component>().Any(c => c.GetType().Name == "Notice"));
+        }
     }
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
     public static void Key(KeyCode k) { Input.Press(k); Engine.Frame(); Input.Release(k); Engine.Frame(); }

@@ -259,3 +259,19 @@ public class MatchLogTests
         Assert.Equal(3, web.Posted.Count);
     }
 }
+
+public class NoticeTests
+{
+    public NoticeTests() => World.Up();
+
+    [Fact]
+    public void NewerVersionShowsTheNoticeInTheMainMenuUnlessThePanelCoversIt()
+    {
+        for (int i = 0; i < 6; i++) { Time.Pass(2.5f); World.Frames(1); }
+        Assert.Contains(GUI.Drawn, d => d.Contains("Straftat Tournaments 1.7.0 is out"));
+        Panel.Toggle();
+        World.Frames(2);
+        Assert.DoesNotContain(GUI.Drawn, d => d.Contains("is out"));
+        Panel.Toggle();
+    }
+}
