@@ -351,6 +351,12 @@ public class KillCam : MonoBehaviour
     TextMeshProUGUI switchCamText, playerNameText, playerHpText;
     public InputAction interact = new InputAction(), move = new InputAction(), run = new InputAction();
     public bool Ran;
+    void Awake()
+    {
+        switchCamText = new GameObject("switch").AddComponent<TextMeshProUGUI>();
+        playerNameText = new GameObject("name").AddComponent<TextMeshProUGUI>();
+        playerHpText = new GameObject("hp").AddComponent<TextMeshProUGUI>();
+    }
     void Update() => Ran = true;
 }
 

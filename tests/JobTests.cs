@@ -275,3 +275,61 @@ public class NoticeTests
         Panel.Toggle();
     }
 }
+
+public class SpectateTests
+{
+    public SpectateTests() => World.Up();
+
+    static PlayerHealth Player(int id, string name, float health)
+    {
+        var go = new GameObject(name);
+        var c = go.AddComponent<ClientInstance>();
+        c.PlayerId = id; c.PlayerName = name; c.PlayerSteamID = (ulong)(700 + id);
+        ClientInstance.playerInstances[id] = c;
+        go.AddComponent<PlayerValues>().playerClient = c;
+        var h = go.AddComponent<PlayerHealth>();
+        h.health = health;
+        return h;
+    }
+
+    static string Text(KillCam cam, string field) =>
+        ((TMPro.TMP_Text)typeof(KillCam).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cam)).text;
+
+    [Fact]
+    public void SpectatorFollowsLivingPlayersSwitchesWithTheMouseAndHidesTextsWithH()
+    {
+        var pm = PauseManager.Instance;
+        var cam = new GameObject("killcam").AddComponent<KillCam>();
+        var a = Player(0, "Ann", 3);
+        var b = Player(1, "Bob", 2);
+        LobbyState.Spectators.Add(Steamworks.SteamUser.Me);
+        pm.inMainMenu = false;
+        try
+        {
+            World.Frames(2);
+            Assert.False(cam.Ran);
+            Assert.Equal("Player : Ann", Text(cam, "playerNameText"));
+            Assert.Equal("Health : 75", Text(cam, "playerHpText"));
+            UnityEngine.InputSystem.Mouse.current.Press(0, true);
+            World.Frames(1);
+            UnityEngine.InputSystem.Mouse.current.Press(0, false);
+            Assert.Equal("Player : Bob", Text(cam, "playerNameText"));
+            b.isKilled = true;
+            Time.Pass(0.3f);
+            World.Frames(1);
+            Assert.Equal("Player : Ann", Text(cam, "playerNameText"));
+            World.Key(KeyCode.H);
+            Assert.Equal("", Text(cam, "switchCamText"));
+            Assert.Equal("", Text(cam, "playerHpText"));
+            World.Key(KeyCode.H);
+        }
+        finally
+        {
+            pm.inMainMenu = true;
+            LobbyState.Spectators.Clear();
+            ClientInstance.playerInstances.Clear();
+            Object.Destroy(cam.gameObject); Object.Destroy(a.gameObject); Object.Destroy(b.gameObject);
+            World.Frames(1);
+        }
+    }
+}
