@@ -16,7 +16,7 @@ public class JobTests
         Assert.Equal("2v2", TournamentPlugin.Pool.Value);
         Assert.Equal(KeyCode.F6, TournamentPlugin.PanelKey.Value);
         Assert.Equal(0, TournamentPlugin.SpectatorSlots.Value);
-        var cfg = File.ReadAllText(Directory.GetFiles(Paths.ConfigPath).Single());
+        var cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, TournamentPlugin.Guid + ".cfg"));
         Assert.Contains("Spectator Box Spot", cfg);
         Assert.DoesNotContain(ModMenuCustomisation.Hidden, e => e.Definition.Key == "Panel Key");
         Assert.Equal(3, ModMenuCustomisation.Hidden.Count);
@@ -152,6 +152,7 @@ public class SeatTests
             ClientInstance.playerInstances.Clear();
             LobbyState.Spectators.Clear();
             TournamentPlugin.SpectatorSlots.Value = 0;
+            lobby.players.Clear();
             lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.maxPlayers = 4;
             FishNet.InstanceFinder.IsServer = false;
         }
@@ -330,6 +331,53 @@ public class SpectateTests
             ClientInstance.playerInstances.Clear();
             Object.Destroy(cam.gameObject); Object.Destroy(a.gameObject); Object.Destroy(b.gameObject);
             World.Frames(1);
+        }
+    }
+}
+
+public class StartMatchTests
+{
+    public StartMatchTests() => World.Up();
+
+    [Fact]
+    public void StartWaitsForEveryoneReadyThenStartsWithAFreshMatchId()
+    {
+        const ulong lobbyId = 903;
+        var lobby = SteamLobby.Instance;
+        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = Steamworks.SteamUser.Me };
+        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
+        FishNet.InstanceFinder.IsServer = true;
+        SceneMotor.Instance.PlayListMaps.AddRange(new[] { "Castle", "Dock" });
+        var players = new[] { 0, 1 }.Select(id =>
+        {
+            var o = new GameObject("p" + id).AddComponent<FishNet.Object.NetworkObject>();
+            var c = o.gameObject.AddComponent<ClientInstance>();
+            c.PlayerId = id; c.PlayerSteamID = (ulong)(800 + id);
+            ClientInstance.playerInstances[id] = c;
+            lobby.players.Add(o);
+            return c;
+        }).ToList();
+        try
+        {
+            players[0].Ready = true;
+            LobbyState.StartMatch();
+            Assert.Equal("everyone has to be ready first", LobbyState.Note);
+            Assert.True(PauseManager.Instance.inMainMenu);
+            players[1].Ready = true;
+            LobbyState.StartMatch();
+            Assert.False(PauseManager.Instance.inMainMenu);
+            Assert.Matches("^[0-9a-f]{16}$", LobbyState.MatchId);
+            Assert.Contains(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name, new[] { "Castle", "Dock" });
+        }
+        finally
+        {
+            PauseManager.Instance.inMainMenu = true;
+            UnityEngine.SceneManagement.SceneManager.Load("MainMenu");
+            SceneMotor.Instance.PlayListMaps.Clear();
+            ClientInstance.playerInstances.Clear();
+            lobby.players.Clear();
+            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
+            FishNet.InstanceFinder.IsServer = false;
         }
     }
 }
