@@ -82,7 +82,7 @@ public class PageTests
 {
     public PageTests() => World.Up();
 
-    static string Code(string json)
+    internal static string Code(string json)
     {
         var ms = new System.IO.MemoryStream();
         using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress))
@@ -374,6 +374,68 @@ public class StartMatchTests
             PauseManager.Instance.inMainMenu = true;
             UnityEngine.SceneManagement.SceneManager.Load("MainMenu");
             SceneMotor.Instance.PlayListMaps.Clear();
+            ClientInstance.playerInstances.Clear();
+            lobby.players.Clear();
+            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
+            FishNet.InstanceFinder.IsServer = false;
+        }
+    }
+}
+
+public class BanTests
+{
+    public BanTests() => World.Up();
+
+    [Fact]
+    public void CaptainsBanInTurnsAndTheRemainingMapsArePlayed()
+    {
+        const ulong lobbyId = 904, other = 650;
+        var me = Steamworks.SteamUser.Me;
+        var lobby = SteamLobby.Instance;
+        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = me };
+        Steamworks.SteamMatchmaking.Join(lobbyId, me); Steamworks.SteamMatchmaking.Join(lobbyId, other);
+        Steamworks.SteamMatchmaking.SetMemberData(lobbyId, other, "brarafen_t_mod", TournamentPlugin.Version);
+        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
+        FishNet.InstanceFinder.IsServer = true;
+        var mm = MapsManager.Instance;
+        var code = Updater.PlaylistCode;
+        Updater.PlaylistCode = PageTests.Code("{\"name\":\"Cup\",\"maps\":[\"Mill\",\"Castle\",\"Dock\"]}");
+        SceneMotor.Instance.PlayListMaps.AddRange(new[] { "Castle", "Dock", "Mill" });
+        foreach (var (id, steam) in new[] { (0, me), (1, other) })
+        {
+            var o = new GameObject("p" + id).AddComponent<FishNet.Object.NetworkObject>();
+            var c = o.gameObject.AddComponent<ClientInstance>();
+            c.PlayerId = id; c.PlayerSteamID = steam; c.Ready = true;
+            ClientInstance.playerInstances[id] = c;
+            lobby.players.Add(o);
+        }
+        try
+        {
+            LobbyState.StartBans(1);
+            World.Frames(2);
+            Assert.Equal(new[] { "Castle", "Dock", "Mill" }, LobbyState.Ban.Pool);
+            Assert.Equal(me, LobbyState.Ban.Turn);
+            Assert.True(Panel.IsOpen);
+            LobbyState.RequestBan("Mill");
+            World.Frames(2);
+            Assert.Equal(new[] { "Mill" }, LobbyState.Ban.Banned);
+            LobbyState.RequestBan("Dock");   // the other captain's turn now
+            World.Frames(2);
+            Assert.Single(LobbyState.Ban.Banned);
+            Steamworks.SteamMatchmaking.SetMemberData(lobbyId, other, "brarafen_t_req", LobbyState.Ban.Seq + ":1:-");
+            Assert.True(Web.Until(() => LobbyState.Ban.Done));
+            LobbyState.ApplyBans(SceneMotor.Instance);
+            Assert.Equal(new[] { "Castle", "Dock" }, SceneMotor.Instance.PlayListMaps.OrderBy(m => m));
+            LobbyState.ResetBans();
+            World.Frames(2);
+            Assert.Null(LobbyState.Ban);
+            Assert.Equal(3, SceneMotor.Instance.PlayListMaps.Count);
+        }
+        finally
+        {
+            SceneMotor.Instance.PlayListMaps.Clear();
+            Updater.PlaylistCode = code;
+            if (Panel.IsOpen) Panel.Toggle();
             ClientInstance.playerInstances.Clear();
             lobby.players.Clear();
             lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
