@@ -403,7 +403,8 @@ public class VictoryMenu : MonoBehaviour
     void Start() { foreach (var c in ClientInstance.playerInstances.Values) if (c != null) playersThatCanRequestARestart.Add(c.PlayerSteamID); }
 }
 
-// The main menu as the game starts it: one object holding the managers.
+// The main menu as the game starts it: one object holding the managers. The other members put
+// this client where the game would: in a Steam lobby, with players, in a match, and back.
 public static class MainMenu
 {
     public static GameObject Create()
@@ -413,5 +414,57 @@ public static class MainMenu
                      typeof(MapSelection), typeof(SceneMotor), typeof(ScoreManager), typeof(GameManager), typeof(WeaponRemapper) })
             game.AddComponent(t);
         return game;
+    }
+
+    // This client joins Steam lobby `id`, hosted by `owner` (this client when it is SteamUser.Me).
+    public static void Lobby(ulong id, ulong owner)
+    {
+        SteamMatchmaking.Lobbies[id] = new SteamMatchmaking.Lobby { Owner = owner };
+        SteamMatchmaking.Join(id, owner);
+        SteamMatchmaking.Join(id, SteamUser.Me);
+        SteamLobby.Instance.inSteamLobby = true;
+        SteamLobby.Instance.CurrentLobbyID = id;
+        FishNet.InstanceFinder.IsServer = owner == SteamUser.Me;
+    }
+
+    // A player's row in the lobby: the network object and client instance the game spawns.
+    public static ClientInstance Player(int id, ulong steam, string name)
+    {
+        var o = new GameObject("player " + id).AddComponent<NetworkObject>();
+        o.Owner = new NetworkConnection { Address = steam.ToString() };
+        var c = o.gameObject.AddComponent<ClientInstance>();
+        c.Owner = o.Owner; c.PlayerId = id; c.PlayerSteamID = steam; c.PlayerName = name;
+        SteamFriends.Names[steam] = name;
+        ClientInstance.playerInstances[id] = c;
+        SteamLobby.Instance.players.Add(o);
+        return c;
+    }
+
+    // A player's body in a match: health, values, and a controller with a gun, owned when it is
+    // this client's.
+    public static PlayerHealth Body(ClientInstance c)
+    {
+        var body = new GameObject("body " + c.PlayerId);
+        body.AddComponent<PlayerValues>().playerClient = c;
+        var me = body.AddComponent<FirstPersonController>();
+        me.IsOwner = c.PlayerSteamID == SteamUser.Me;
+        var gun = new GameObject("gun").AddComponent<Gun>();
+        gun.transform.SetParent(body.transform);
+        gun.playerController = me;
+        return body.AddComponent<PlayerHealth>();
+    }
+
+    // Out of the lobby and any match, back in the main menu.
+    public static void Leave()
+    {
+        foreach (var b in UnityEngine.Object.FindObjectsOfType<PlayerHealth>()) UnityEngine.Object.Destroy(b.gameObject);
+        foreach (var o in SteamLobby.Instance.players) if (o != null) UnityEngine.Object.Destroy(o.gameObject);
+        SteamLobby.Instance.players.Clear();
+        ClientInstance.playerInstances.Clear();
+        SteamLobby.Instance.inSteamLobby = false;
+        SteamLobby.Instance.CurrentLobbyID = 0;
+        FishNet.InstanceFinder.IsServer = false;
+        PauseManager.Instance.inMainMenu = true;
+        UnityEngine.SceneManagement.SceneManager.Load("MainMenu");
     }
 }

@@ -124,16 +124,12 @@ public class SeatTests
     {
         const ulong lobbyId = 900, withMod = 501, without = 502;
         var me = Steamworks.SteamUser.Me;
-        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = me };
-        foreach (var m in new[] { me, withMod, without }) Steamworks.SteamMatchmaking.Join(lobbyId, m);
+        MainMenu.Lobby(lobbyId, me);
+        foreach (var m in new[] { withMod, without }) Steamworks.SteamMatchmaking.Join(lobbyId, m);
         Steamworks.SteamMatchmaking.SetMemberData(lobbyId, withMod, "brarafen_t_mod", TournamentPlugin.Version);
-        var lobby = SteamLobby.Instance;
-        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId; lobby.maxPlayers = 1;
-        FishNet.InstanceFinder.IsServer = true;
+        SteamLobby.Instance.maxPlayers = 1;
         TournamentPlugin.SpectatorSlots.Value = 2;
-        var host = new GameObject("host").AddComponent<ClientInstance>();
-        host.PlayerSteamID = me;
-        ClientInstance.playerInstances[0] = host;
+        var host = MainMenu.Player(0, me, "Ann");
         try
         {
             var a = Joiner(withMod);
@@ -149,12 +145,9 @@ public class SeatTests
         }
         finally
         {
-            ClientInstance.playerInstances.Clear();
-            LobbyState.Spectators.Clear();
             TournamentPlugin.SpectatorSlots.Value = 0;
-            lobby.players.Clear();
-            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.maxPlayers = 4;
-            FishNet.InstanceFinder.IsServer = false;
+            SteamLobby.Instance.maxPlayers = 4;
+            World.Home();
         }
     }
 
@@ -174,9 +167,7 @@ public class HostActionTests
     public void MapPoolSwitchesOnlyForTheHostInALobby()
     {
         const ulong lobbyId = 901;
-        var lobby = SteamLobby.Instance;
-        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = 42 };
-        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
+        MainMenu.Lobby(lobbyId, 42);
         try
         {
             Updater.SwapPool();
@@ -189,7 +180,7 @@ public class HostActionTests
         finally
         {
             TournamentPlugin.Pool.Value = "2v2";
-            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
+            World.Home();
         }
     }
 
@@ -198,11 +189,8 @@ public class HostActionTests
     {
         const ulong lobbyId = 902, other = 601;
         var lobby = SteamLobby.Instance;
-        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = Steamworks.SteamUser.Me };
-        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
-        var c = new GameObject("other").AddComponent<ClientInstance>();
-        c.PlayerSteamID = other; c.PlayerId = 1; c.Owner = new FishNet.Connection.NetworkConnection();
-        ClientInstance.playerInstances[1] = c;
+        MainMenu.Lobby(lobbyId, Steamworks.SteamUser.Me);
+        var c = MainMenu.Player(1, other, "Bob");
         var ban = typeof(Panel).GetMethod("Ban", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
         try
         {
@@ -217,8 +205,8 @@ public class HostActionTests
         }
         finally
         {
-            ClientInstance.playerInstances.Clear();
-            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0; lobby.Bans.Clear();
+            lobby.Bans.Clear();
+            World.Home();
         }
     }
 }
@@ -246,6 +234,7 @@ public class MatchLogTests
         var file = Send("m/1:x");
         Assert.Equal("m_1_x.json", Path.GetFileName(file));
         Assert.True(Web.Until(() => web.Posted.Count == 1));
+        System.Threading.Thread.Sleep(300);
         World.Frames(3);
         Assert.True(File.Exists(file));
         Assert.Contains("\"logz\"", web.Posted[0]);
@@ -343,20 +332,9 @@ public class StartMatchTests
     public void StartWaitsForEveryoneReadyThenStartsWithAFreshMatchId()
     {
         const ulong lobbyId = 903;
-        var lobby = SteamLobby.Instance;
-        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = Steamworks.SteamUser.Me };
-        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
-        FishNet.InstanceFinder.IsServer = true;
+        MainMenu.Lobby(lobbyId, Steamworks.SteamUser.Me);
         SceneMotor.Instance.PlayListMaps.AddRange(new[] { "Castle", "Dock" });
-        var players = new[] { 0, 1 }.Select(id =>
-        {
-            var o = new GameObject("p" + id).AddComponent<FishNet.Object.NetworkObject>();
-            var c = o.gameObject.AddComponent<ClientInstance>();
-            c.PlayerId = id; c.PlayerSteamID = (ulong)(800 + id);
-            ClientInstance.playerInstances[id] = c;
-            lobby.players.Add(o);
-            return c;
-        }).ToList();
+        var players = new[] { MainMenu.Player(0, 800, "Ann"), MainMenu.Player(1, 801, "Bob") };
         try
         {
             players[0].Ready = true;
@@ -367,17 +345,12 @@ public class StartMatchTests
             LobbyState.StartMatch();
             Assert.False(PauseManager.Instance.inMainMenu);
             Assert.Matches("^[0-9a-f]{16}$", LobbyState.MatchId);
-            Assert.Contains(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name, new[] { "Castle", "Dock" });
+            Assert.Contains(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name, SceneMotor.Instance.PlayListMaps);
         }
         finally
         {
-            PauseManager.Instance.inMainMenu = true;
-            UnityEngine.SceneManagement.SceneManager.Load("MainMenu");
             SceneMotor.Instance.PlayListMaps.Clear();
-            ClientInstance.playerInstances.Clear();
-            lobby.players.Clear();
-            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
-            FishNet.InstanceFinder.IsServer = false;
+            World.Home();
         }
     }
 }
@@ -391,24 +364,14 @@ public class BanTests
     {
         const ulong lobbyId = 904, other = 650;
         var me = Steamworks.SteamUser.Me;
-        var lobby = SteamLobby.Instance;
-        Steamworks.SteamMatchmaking.Lobbies[lobbyId] = new Steamworks.SteamMatchmaking.Lobby { Owner = me };
-        Steamworks.SteamMatchmaking.Join(lobbyId, me); Steamworks.SteamMatchmaking.Join(lobbyId, other);
+        MainMenu.Lobby(lobbyId, me);
+        Steamworks.SteamMatchmaking.Join(lobbyId, other);
         Steamworks.SteamMatchmaking.SetMemberData(lobbyId, other, "brarafen_t_mod", TournamentPlugin.Version);
-        lobby.inSteamLobby = true; lobby.CurrentLobbyID = lobbyId;
-        FishNet.InstanceFinder.IsServer = true;
         var mm = MapsManager.Instance;
         var code = Updater.PlaylistCode;
         Updater.PlaylistCode = PageTests.Code("{\"name\":\"Cup\",\"maps\":[\"Mill\",\"Castle\",\"Dock\"]}");
         SceneMotor.Instance.PlayListMaps.AddRange(new[] { "Castle", "Dock", "Mill" });
-        foreach (var (id, steam) in new[] { (0, me), (1, other) })
-        {
-            var o = new GameObject("p" + id).AddComponent<FishNet.Object.NetworkObject>();
-            var c = o.gameObject.AddComponent<ClientInstance>();
-            c.PlayerId = id; c.PlayerSteamID = steam; c.Ready = true;
-            ClientInstance.playerInstances[id] = c;
-            lobby.players.Add(o);
-        }
+        MainMenu.Player(0, me, "Ann").Ready = MainMenu.Player(1, other, "Bob").Ready = true;
         try
         {
             LobbyState.StartBans(1);
@@ -436,10 +399,57 @@ public class BanTests
             SceneMotor.Instance.PlayListMaps.Clear();
             Updater.PlaylistCode = code;
             if (Panel.IsOpen) Panel.Toggle();
-            ClientInstance.playerInstances.Clear();
-            lobby.players.Clear();
-            lobby.inSteamLobby = false; lobby.CurrentLobbyID = 0;
-            FishNet.InstanceFinder.IsServer = false;
+            World.Home();
+        }
+    }
+}
+
+public class RecordedMatchTests
+{
+    public RecordedMatchTests() => World.Up();
+
+    [Fact]
+    public void LiveMatchRecordsShotsHitsKillsAimAndClicksAndPostsTheLog()
+    {
+        using var web = new Web();
+        var me = Steamworks.SteamUser.Me;
+        MainMenu.Lobby(905, me);
+        var a = MainMenu.Player(0, me, "Ann");
+        var b = MainMenu.Player(1, 700, "Bob");
+        Updater.Live = true;
+        PauseManager.Instance.inMainMenu = false;
+        try
+        {
+            var mine = MainMenu.Body(a);
+            var theirs = MainMenu.Body(b);
+            var gun = mine.GetComponentInChildren<Gun>();
+            Time.Pass(0.3f);
+            World.Frames(2);
+            gun.Fire(); gun.Fire();
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            mouse.Press(0, true); mouse.Move(new Vector2(30, 0));
+            World.Frames(1);
+            mouse.Press(0, false);
+            theirs.killer = mine.transform;
+            gun.GiveDamage(4, theirs, "Head");
+            for (int i = 0; i < 5; i++) { Time.Pass(0.05f); World.Frames(1); }
+            new GameObject("victory").AddComponent<VictoryMenuUI>();
+            Assert.True(Web.Until(() => web.Posted.Count > 0));
+
+            var logz = System.Convert.FromBase64String((string)Newtonsoft.Json.Linq.JObject.Parse(web.Posted[0])["logz"]);
+            using var gz = new System.IO.Compression.GZipStream(new MemoryStream(logz), System.IO.Compression.CompressionMode.Decompress);
+            var log = Newtonsoft.Json.Linq.JObject.Parse(new StreamReader(gz).ReadToEnd());
+            Assert.Equal("finished", (string)log["match"]["result"]);
+            var sum = log["summary"];
+            Assert.Equal(new[] { 2, 1, 1, 1 }, new[] { "shots", "hits", "headHits", "kills" }.Select(k => (int)sum[k]));
+            Assert.Contains(log["events"], e => (string)e["type"] == "kill" && (string)e["victim"] == "700");
+            Assert.NotEmpty(log["aim"]["rows"]);
+            Assert.Equal(2, log["clicks"]["rows"].Count());
+        }
+        finally
+        {
+            Updater.Live = false;
+            World.Home();
         }
     }
 }
