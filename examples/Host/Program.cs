@@ -1,7 +1,7 @@
 // Example host: does the game's part for the plugin. It builds the main menu's managers, loads
 // the plugin as BepInEx would (config under the given folder), then runs a step file, one step a
-// line: "frames N", "wait S" (real time), "press KEY", "release KEY", "chat on|off", "menu",
-// "lobby", "print" (what the plugin drew as text). Usage: Host <config dir> <steps> [--modmenu]
+// line (the README lists them), and prints what the plugin drew as text.
+// Usage: Host <config dir> <steps> [--modmenu]
 using System;
 using System.IO;
 using System.Linq;
@@ -9,9 +9,15 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using StraftatTournaments;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using Steamworks;
 
 static class Host
 {
+    const ulong LobbyId = 1000, HostSteam = 76561198000000002;
+    static PlayerHealth _me;
+
     static void Main(string[] args)
     {
         Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "straftat-config");
@@ -33,15 +39,100 @@ static class Host
                 case "press": Input.Press(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "release": Input.Release(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "chat": PauseManager.Instance.chatting = arg == "on"; break;
+                case "mouse": Mouse.current.Press(int.Parse(arg.Split(' ')[0]), arg.EndsWith("down")); Engine.Frame(); break;
+                case "move": var xy = arg.Split(' ').Select(float.Parse).ToArray(); Mouse.current.Move(new Vector2(xy[0], xy[1])); Engine.Frame(); break;
+                case "click": EventSystem.Click(Find(arg)); Engine.Frame(); break;
+                case "hover": EventSystem.Hover(Find(arg), true); Engine.Frame(); break;
+                case "unhover": EventSystem.Hover(Find(arg), false); Engine.Frame(); break;
+                case "drag":
+                    var d = arg.Split(' ');
+                    var by = new Vector2(float.Parse(d[^2]), float.Parse(d[^1]));
+                    foreach (var _ in EventSystem.Drag(Find(string.Join(" ", d[..^2])), by)) Engine.Frame();
+                    break;
+                case "lobby":
+                    MainMenu.Lobby(LobbyId, arg == "guest" ? HostSteam : SteamUser.Me);
+                    if (arg == "guest") MainMenu.Player(0, HostSteam, "Host");
+                    MainMenu.Player(arg == "guest" ? 1 : 0, SteamUser.Me, "You");
+                    Engine.Frame();
+                    break;
+                case "lobbydata": var ld = arg.Split(' ', 2); SteamMatchmaking.Lobbies[LobbyId].Data[ld[0]] = ld.Length > 1 ? ld[1] : ""; Engine.Frame(); break;
+                case "member": Member(arg.Split(' ')); Engine.Frame(); break;
+                case "ready": foreach (var c in ClientInstance.playerInstances.Values) c.ServerSetPlayerReadyState(true); Engine.Frame(); break;
+                case "spawn":
+                    foreach (var c in ClientInstance.playerInstances.Values.ToList())
+                    {
+                        var body = MainMenu.Body(c);
+                        if (c.PlayerSteamID == SteamUser.Me) _me = body;
+                    }
+                    Engine.Frame();
+                    break;
+                case "fire": for (int i = 0; i < int.Parse(arg); i++) { _me.GetComponentInChildren<Gun>().Fire(); Engine.Frame(); } break;
+                case "hit":
+                    var h = arg.Split(' ');
+                    var them = UnityEngine.Object.FindObjectsOfType<PlayerHealth>().First(p => p.GetComponent<PlayerValues>().playerClient.PlayerSteamID == ulong.Parse(h[0]));
+                    them.killer = _me.transform;
+                    _me.GetComponentInChildren<Gun>().GiveDamage(float.Parse(h[1]), them, h.Length > 2 ? h[2] : "Body");
+                    Engine.Frame();
+                    break;
+                case "round": GameManager.Instance.RpcLogic___AchievementTakeResult_451821701(int.Parse(arg), new int[0]); Engine.Frame(); break;
+                case "map":
+                    var rounds = UnityEngine.Object.FindObjectOfType<RoundManager>() ?? new GameObject("rounds").AddComponent<RoundManager>();
+                    rounds.NextRoundCall(int.Parse(arg), int.Parse(arg) == 0, int.Parse(arg));
+                    Engine.Frame();
+                    Console.WriteLine("round screen: " + rounds.Shown);
+                    break;
+                case "victory": new GameObject("victory").AddComponent<VictoryMenuUI>(); Engine.Frame(); break;
+                case "menu": MainMenu.Leave(); Engine.Frame(); break;
                 case "print": Print(); break;
                 default: Console.WriteLine("unknown step " + s[0]); break;
             }
         }
     }
 
-    // The renderer's stand-in: every active text and button, indented by depth.
+    // Another member joins ("add STEAM NAME [VERSION]"), leaves ("remove STEAM") or sets their own
+    // member data as their plugin would ("data STEAM KEY VALUE").
+    static void Member(string[] a)
+    {
+        var steam = ulong.Parse(a[1]);
+        if (a[0] == "add")
+        {
+            SteamMatchmaking.Join(LobbyId, steam);
+            int id = 0;
+            while (ClientInstance.playerInstances.ContainsKey(id)) id++;
+            MainMenu.Player(id, steam, a[2]);
+            if (a.Length > 3) SteamMatchmaking.SetMemberData(LobbyId, steam, "brarafen_t_mod", a[3]);
+        }
+        else if (a[0] == "remove")
+        {
+            SteamMatchmaking.Leave(LobbyId, steam);
+            foreach (var c in ClientInstance.playerInstances.Values.Where(c => c.PlayerSteamID == steam).ToList())
+            {
+                ClientInstance.playerInstances.Remove(c.PlayerId);
+                SteamLobby.Instance.players.Remove(c.NetworkObject);
+                UnityEngine.Object.Destroy(c.gameObject);
+            }
+        }
+        else SteamMatchmaking.SetMemberData(LobbyId, steam, a[2], a.Length > 3 ? a[3] : "");
+    }
+
+    // The active button, toggle or text with this label (or object name); clicks go to its handler.
+    static GameObject Find(string label)
+    {
+        var all = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.activeInHierarchy);
+        var t = all.FirstOrDefault(t => t.GetComponent<TMPro.TMP_Text>()?.text == label) ?? all.FirstOrDefault(t => t.name == label);
+        if (t == null) throw new Exception("nothing shown is labelled " + label);
+        return t.gameObject;
+    }
+
+    // The renderer's stand-in: every active text and button, indented by depth, with where it is.
     static void Print()
     {
+        Console.WriteLine("scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + (PauseManager.Instance.inMainMenu ? ", main menu" : ", in a match"));
+        if (SteamMatchmaking.Lobbies.TryGetValue(LobbyId, out var l) && SteamLobby.Instance.inSteamLobby)
+        {
+            Console.WriteLine("lobby " + string.Join(", ", l.Data.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value)));
+            foreach (var m in l.MemberData) Console.WriteLine("member " + m.Key + ": " + string.Join(", ", m.Value.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value)));
+        }
         foreach (var g in UnityEngine.Object.FindObjectsOfType<Canvas>().Select(c => c.gameObject)) Tree(g.transform, 0);
         foreach (var d in GUI.Drawn) Console.WriteLine("gui " + d);
     }
@@ -51,8 +142,12 @@ static class Host
         if (!t.gameObject.activeSelf) return;
         var text = t.GetComponent<TMPro.TMP_Text>();
         var btn = t.GetComponent<UnityEngine.UI.Button>();
+        // A button is printed with its label, which is then not printed again on its own.
+        if (btn == null && text != null && t.parent.GetComponent<UnityEngine.UI.Button>() != null) text = null;
+        else if (btn != null) text = t.GetComponentInChildren<TMPro.TMP_Text>();
         if (text != null || btn != null)
-            Console.WriteLine(new string(' ', depth * 2) + (btn != null ? (btn.interactable ? "[button] " : "[greyed] ") : "") + (text != null ? text.text : t.name));
+            Console.WriteLine(new string(' ', depth * 2) + (btn != null ? (btn.interactable ? "[button] " : "[greyed] ") : "") + (text != null ? text.text : t.name)
+                + (t is RectTransform r ? " @" + r.anchoredPosition : ""));
         foreach (Transform c in t) Tree(c, depth + 1);
     }
 }
