@@ -425,6 +425,9 @@ public static class MainMenu
         SteamLobby.Instance.inSteamLobby = true;
         SteamLobby.Instance.CurrentLobbyID = id;
         FishNet.InstanceFinder.IsServer = owner == SteamUser.Me;
+        var menu = new GameObject("lobby menu");
+        menu.AddComponent<LobbyController>().PlayerListViewContent = new GameObject("player list");
+        menu.GetComponent<LobbyController>().PlayerListViewContent.transform.SetParent(menu.transform);
     }
 
     // A player's row in the lobby: the network object and client instance the game spawns.
@@ -437,6 +440,7 @@ public static class MainMenu
         SteamFriends.Names[steam] = name;
         ClientInstance.playerInstances[id] = c;
         SteamLobby.Instance.players.Add(o);
+        if (steam == SteamUser.Me && LobbyController.Instance != null) LobbyController.Instance.LocalPlayerController = c;
         return c;
     }
 
@@ -461,6 +465,7 @@ public static class MainMenu
         foreach (var o in SteamLobby.Instance.players) if (o != null) UnityEngine.Object.Destroy(o.gameObject);
         SteamLobby.Instance.players.Clear();
         ClientInstance.playerInstances.Clear();
+        if (LobbyController.Instance != null) UnityEngine.Object.Destroy(LobbyController.Instance.gameObject);
         SteamLobby.Instance.inSteamLobby = false;
         SteamLobby.Instance.CurrentLobbyID = 0;
         FishNet.InstanceFinder.IsServer = false;

@@ -97,10 +97,19 @@ static class Host
         if (a[0] == "add")
         {
             SteamMatchmaking.Join(LobbyId, steam);
+            if (a.Length > 3) SteamMatchmaking.SetMemberData(LobbyId, steam, "brarafen_t_mod", a[3]);
+            SteamFriends.Names[steam] = a[2];
+            // The host seats a joiner as the game does, through its own instance's SetSyncValues.
+            if (FishNet.InstanceFinder.IsServer)
+            {
+                var o = new GameObject("player " + a[2]).AddComponent<FishNet.Object.NetworkObject>();
+                o.Owner = new FishNet.Connection.NetworkConnection { Address = a[1] };
+                ClientInstance.playerInstances.Values.First(c => c.PlayerSteamID == SteamUser.Me).SetSyncValues(o);
+                return;
+            }
             int id = 0;
             while (ClientInstance.playerInstances.ContainsKey(id)) id++;
             MainMenu.Player(id, steam, a[2]);
-            if (a.Length > 3) SteamMatchmaking.SetMemberData(LobbyId, steam, "brarafen_t_mod", a[3]);
         }
         else if (a[0] == "remove")
         {
