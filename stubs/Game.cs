@@ -26,7 +26,7 @@ public class PauseManager : MonoBehaviour
     public float roundDelay;
     void Awake() => Instance = this;
     public void StartGameSteam() { inMainMenu = false; SceneMotor.Instance?.ServerStartGameScene(); }
-    public void WriteLog(string line) => Log.Add(line);
+    public void WriteLog(string line) { Log.Add(line); System.Console.WriteLine("game log: " + line); }
     public void StartRoundDelay(float t) => roundDelay = t;
     // Esc opens and closes the pause menu.
     public void Menu() => pause = !pause;
@@ -263,7 +263,7 @@ public class GameManager : NetworkBehaviour
     public int[] GetAliveTeams() => AliveTeams = alivePlayers.Select(p => ScoreManager.Instance.GetTeamId(p)).Distinct().ToArray();
     public int[] GetConnectedTeams() =>
         ClientInstance.playerInstances.Values.Where(c => c != null).Select(c => ScoreManager.Instance.GetTeamId(c.PlayerId)).Distinct().ToArray();
-    public void CmdKickPlayer(NetworkConnection conn, string reason) { conn.Told.Add(reason); conn.Disconnect(true); }
+    public void CmdKickPlayer(NetworkConnection conn, string reason) { conn.Told.Add(reason); conn.Disconnect(true); System.Console.WriteLine("kick " + conn.GetAddress() + ": " + reason); }
     public void SetStartTime(float t) => RpcLogic___SetStartTime_431000436(t);
     void RpcLogic___SetStartTime_431000436(float t) { timeTillStart = t; hasSetStartTime = true; }
     // A team takes the round, or those named draw.
@@ -278,6 +278,7 @@ public class PlayerManager : NetworkBehaviour
     ClientInstance ClientScript;
     SpawnPoint[] CurrentSpawnPoints, SpawnPoint1v1 = new SpawnPoint[0], SpawnPoint4v4 = new SpawnPoint[0];
     public GameObject Spawned;
+    void Awake() => ClientScript = GetComponent<ClientInstance>();
     public void SetActiveSpawnPoints() => CurrentSpawnPoints = ClientInstance.playerInstances.Count > 2 && SpawnPoint4v4.Length > 0 ? SpawnPoint4v4 : SpawnPoint1v1;
     public void SpawnPlayer(int suitIndex, int cigIndex)
     {
@@ -287,7 +288,7 @@ public class PlayerManager : NetworkBehaviour
     }
     public void SpawnPlayer(int suitIndex, int cigIndex, Vector3 position, Quaternion rotation)
     {
-        Spawned = new GameObject("Player " + ClientScript.PlayerId);
+        Spawned = MainMenu.Body(ClientScript).gameObject;
         Spawned.transform.position = position;
         Spawned.transform.rotation = rotation;
     }
@@ -349,13 +350,16 @@ public class Gun : Weapon
 public class KillCam : MonoBehaviour
 {
     TextMeshProUGUI switchCamText, playerNameText, playerHpText;
-    public InputAction interact = new InputAction(), move = new InputAction(), run = new InputAction();
+    public InputAction interact = new InputAction { Key = KeyCode.E }, move = new InputAction(), run = new InputAction();
     public bool Ran;
     void Awake()
     {
+        var ui = new GameObject("kill cam").AddComponent<Canvas>().transform;
+        ui.SetParent(transform);
         switchCamText = new GameObject("switch").AddComponent<TextMeshProUGUI>();
         playerNameText = new GameObject("name").AddComponent<TextMeshProUGUI>();
         playerHpText = new GameObject("hp").AddComponent<TextMeshProUGUI>();
+        foreach (var t in new[] { switchCamText, playerNameText, playerHpText }) t.transform.SetParent(ui);
     }
     void Update() => Ran = true;
 }

@@ -72,7 +72,9 @@ namespace UnityEngine.InputSystem
     {
         public object Value;
         public bool Performed;
-        public bool WasPerformedThisFrame() => Performed;
+        // The key the action is bound to, if any; pressing it performs the action.
+        public UnityEngine.KeyCode Key;
+        public bool WasPerformedThisFrame() => Performed || Key != UnityEngine.KeyCode.None && UnityEngine.Input.GetKeyDown(Key);
         public T ReadValue<T>() where T : struct => Value is T t ? t : default;
     }
 

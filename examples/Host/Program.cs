@@ -59,11 +59,17 @@ static class Host
                 case "member": Member(arg.Split(' ')); Engine.Frame(); break;
                 case "ready": foreach (var c in ClientInstance.playerInstances.Values) c.ServerSetPlayerReadyState(true); Engine.Frame(); break;
                 case "spawn":
+                    // Each client's PlayerManager spawns its body; one left without a body watches
+                    // through the kill cam.
+                    _me = null;
                     foreach (var c in ClientInstance.playerInstances.Values.ToList())
                     {
-                        var body = MainMenu.Body(c);
-                        if (c.PlayerSteamID == SteamUser.Me) _me = body;
+                        var pm = c.GetComponent<PlayerManager>() ?? c.gameObject.AddComponent<PlayerManager>();
+                        pm.Spawned = null;
+                        pm.SpawnPlayer(0, 0);
+                        if (c.PlayerSteamID == SteamUser.Me && pm.Spawned != null) _me = pm.Spawned.GetComponent<PlayerHealth>();
                     }
+                    if (_me == null) new GameObject("killcam").AddComponent<KillCam>();
                     Engine.Frame();
                     break;
                 case "fire": for (int i = 0; i < int.Parse(arg); i++) { _me.GetComponentInChildren<Gun>().Fire(); Engine.Frame(); } break;
@@ -124,11 +130,14 @@ static class Host
         else SteamMatchmaking.SetMemberData(LobbyId, steam, a[2], a.Length > 3 ? a[3] : "");
     }
 
-    // The active button, toggle or text with this label (or object name); clicks go to its handler.
+    // The active button, toggle or text with this label (or object name), the Nth one shown for
+    // "LABEL #N"; clicks go to its handler.
     static GameObject Find(string label)
     {
+        int n = 1, at = label.LastIndexOf(" #");
+        if (at > 0 && int.TryParse(label[(at + 2)..], out n)) label = label[..at]; else n = 1;
         var all = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.activeInHierarchy);
-        var t = all.FirstOrDefault(t => t.GetComponent<TMPro.TMP_Text>()?.text == label) ?? all.FirstOrDefault(t => t.name == label);
+        var t = all.Where(t => t.GetComponent<TMPro.TMP_Text>()?.text == label).Skip(n - 1).FirstOrDefault() ?? all.FirstOrDefault(t => t.name == label);
         if (t == null) throw new Exception("nothing shown is labelled " + label);
         return t.gameObject;
     }
