@@ -123,6 +123,7 @@ namespace UnityEngine
         public Rect(Vector2 pos, Vector2 size) : this(pos.x, pos.y, size.x, size.y) { }
         public float xMin => x; public float yMin => y;
         public float xMax => x + width; public float yMax => y + height;
+        public override string ToString() => $"(x:{x:0.##}, y:{y:0.##}, width:{width:0.##}, height:{height:0.##})";
         public Vector2 position => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width / 2, y + height / 2);

@@ -35,7 +35,7 @@ static class Host
             switch (s[0])
             {
                 case "frames": for (int i = 0; i < int.Parse(arg); i++) Engine.Frame(); break;
-                case "wait": Time.Pass(float.Parse(arg)); Engine.Frame(); break;
+                case "wait": System.Threading.Thread.Sleep((int)(float.Parse(arg) * 1000)); Time.Pass(float.Parse(arg)); Engine.Frame(); break;
                 case "press": Input.Press(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "release": Input.Release(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "chat": PauseManager.Instance.chatting = arg == "on"; break;
