@@ -30,7 +30,8 @@ public class World
         }
     }
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
-    // Back in the main menu out of any lobby, with the plugin's lobby tick run once there.
-    public static void Home() { MainMenu.Leave(); Time.Pass(1); Frames(1); }
+    // Back in the main menu out of any lobby, with the plugin's lobby tick run once there and a
+    // popup's 8 s over.
+    public static void Home() { MainMenu.Leave(); Time.Pass(9); Frames(1); }
     public static void Key(KeyCode k) { Input.Press(k); Engine.Frame(); Input.Release(k); Engine.Frame(); }
 }

@@ -453,3 +453,81 @@ public class RecordedMatchTests
         }
     }
 }
+
+public class GuestTests
+{
+    public GuestTests() => World.Up();
+
+    const ulong LobbyId = 906, Host = 670;
+
+    static void Guest()
+    {
+        MainMenu.Lobby(LobbyId, Host);
+        MainMenu.Player(0, Host, "Hal");
+        MainMenu.Player(1, Steamworks.SteamUser.Me, "Ann");
+        Steamworks.SteamMatchmaking.SetMemberData(LobbyId, Host, "brarafen_t_mod", TournamentPlugin.Version);
+    }
+
+    // The host's own plugin writes the lobby data; a moment passes and the guest ticks.
+    static void HostWrites(string key, string value)
+    {
+        Steamworks.SteamMatchmaking.Lobbies[LobbyId].Data[key] = value;
+        Time.Pass(1);
+        World.Frames(2);
+    }
+
+    static TMPro.TMP_Text Label(string text) =>
+        Object.FindObjectsOfType<TMPro.TMP_Text>().FirstOrDefault(t => t.text == text && t.gameObject.activeInHierarchy);
+
+    [Fact]
+    public void SpectatorBoxListsTheSlotsJoinsAndSavesItsSpotWhenDragged()
+    {
+        var spot = TournamentPlugin.SpectatorBox.Value;
+        Guest();
+        try
+        {
+            HostWrites("brarafen_t_slots", "2");
+            Assert.Equal(2, Object.FindObjectsOfType<TMPro.TMP_Text>().Count(t => t.text == "open" && t.gameObject.activeInHierarchy));
+            UnityEngine.EventSystems.EventSystem.Click(Label("join").gameObject);
+            Assert.EndsWith(":spec", Steamworks.SteamMatchmaking.Lobbies[LobbyId].MemberData[Steamworks.SteamUser.Me]["brarafen_t_seat"]);
+            HostWrites("brarafen_t_spec", Steamworks.SteamUser.Me.ToString());
+            Assert.NotNull(Label("leave"));
+            Assert.NotNull(Label("Ann"));
+
+            var box = (RectTransform)Label("spectators").transform.parent;
+            var before = box.anchoredPosition;
+            foreach (var _ in UnityEngine.EventSystems.EventSystem.Drag(box.gameObject, new Vector2(100, -50))) World.Frames(1);
+            Assert.Equal(new Vector2(before.x + 100, 50 - before.y), TournamentPlugin.SpectatorBox.Value);
+        }
+        finally
+        {
+            TournamentPlugin.SpectatorBox.Value = spot;
+            World.Home();
+        }
+    }
+
+    [Fact]
+    public void TurnNoticePopsUpOnlyWhileThePanelIsClosedAndOpenOpensIt()
+    {
+        const string round = "{\"s\":1,\"per\":1,\"pool\":[\"Castle\",\"Dock\",\"Mill\"],\"out\":[OUT],\"caps\":[\"670\",\"ME\"],\"names\":[\"Hal\",\"Ann\"]}";
+        var me = Steamworks.SteamUser.Me.ToString();
+        Guest();
+        try
+        {
+            HostWrites("brarafen_t_ban", round.Replace("OUT", "").Replace("ME", me));
+            Assert.True(Panel.IsOpen);
+            Panel.Toggle();
+            HostWrites("brarafen_t_ban", round.Replace("OUT", "\"Castle\"").Replace("ME", me));
+            Assert.NotNull(Label("your turn to ban"));
+            UnityEngine.EventSystems.EventSystem.Click(Label("open").gameObject);
+            World.Frames(2);
+            Assert.True(Panel.IsOpen);
+            Assert.Null(Label("your turn to ban"));
+        }
+        finally
+        {
+            if (Panel.IsOpen) Panel.Toggle();
+            World.Home();
+        }
+    }
+}

@@ -33,11 +33,16 @@ public sealed class Web : IDisposable
         {
             HttpListenerContext c;
             try { c = _l.GetContext(); } catch { return; }
-            if (c.Request.HttpMethod == "POST") lock (Posted) Posted.Add(new StreamReader(c.Request.InputStream).ReadToEnd());
-            var b = Encoding.UTF8.GetBytes(Body);
-            c.Response.StatusCode = Code;
-            c.Response.OutputStream.Write(b, 0, b.Length);
-            c.Response.Close();
+            // A request still being answered when the server stops is dropped.
+            try
+            {
+                if (c.Request.HttpMethod == "POST") lock (Posted) Posted.Add(new StreamReader(c.Request.InputStream).ReadToEnd());
+                var b = Encoding.UTF8.GetBytes(Body);
+                c.Response.StatusCode = Code;
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            }
+            catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException) { return; }
         }
     }
 
