@@ -185,7 +185,7 @@ public class HostActionTests
     }
 
     [Fact]
-    public void BanAsksFirstThenBansOnASecondPressWithinThreeSeconds()
+    public void KickIsAtOnceAndBanAsksFirstThenBansOnASecondPressWithinThreeSeconds()
     {
         const ulong lobbyId = 902, other = 601;
         var lobby = SteamLobby.Instance;
@@ -194,6 +194,9 @@ public class HostActionTests
         var ban = typeof(Panel).GetMethod("Ban", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
         try
         {
+            typeof(Panel).GetMethod("Kick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { other, false });
+            Assert.Contains("You got kicked", c.Owner.Told);
+            Assert.Equal(1, lobby.HostKicks);
             ban.Invoke(null, new object[] { other });
             Assert.Empty(lobby.Bans);
             Time.Pass(4);
@@ -206,6 +209,7 @@ public class HostActionTests
         finally
         {
             lobby.Bans.Clear();
+            lobby.HostKicks = 0;
             World.Home();
         }
     }
