@@ -429,9 +429,9 @@ public static class MainMenu
         SteamLobby.Instance.inSteamLobby = true;
         SteamLobby.Instance.CurrentLobbyID = id;
         FishNet.InstanceFinder.IsServer = owner == SteamUser.Me;
-        var menu = new GameObject("lobby menu");
-        menu.AddComponent<LobbyController>().PlayerListViewContent = new GameObject("player list");
-        menu.GetComponent<LobbyController>().PlayerListViewContent.transform.SetParent(menu.transform);
+        var menu = new GameObject("lobby menu").AddComponent<LobbyController>();
+        menu.PlayerListViewContent = new GameObject("player list");
+        menu.PlayerListViewContent.transform.SetParent(menu.transform);
     }
 
     // A player's row in the lobby: the network object and client instance the game spawns.

@@ -33,5 +33,8 @@ public class World
     // Back in the main menu out of any lobby, with the plugin's lobby tick run once there and a
     // popup's 8 s over.
     public static void Home() { MainMenu.Leave(); Time.Pass(9); Frames(1); }
+    // The active texts that read `text`.
+    public static System.Collections.Generic.IEnumerable<TMPro.TMP_Text> Shown(string text) =>
+        UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.text == text && t.gameObject.activeInHierarchy);
     public static void Key(KeyCode k) { Input.Press(k); Engine.Frame(); Input.Release(k); Engine.Frame(); }
 }

@@ -50,8 +50,7 @@ public class JobTests
         Assert.False(Shown("your turn"));
     }
 
-    static bool Shown(string text) =>
-        Object.FindObjectsOfType<TMPro.TMP_Text>().Any(t => t.text == text && t.gameObject.activeInHierarchy);
+    static bool Shown(string text) => World.Shown(text).Any();
 
     [Fact]
     public void SpectatorsAreLeftOutOfTeamsAndAliveCount()
@@ -480,8 +479,7 @@ public class GuestTests
         World.Frames(2);
     }
 
-    static TMPro.TMP_Text Label(string text) =>
-        Object.FindObjectsOfType<TMPro.TMP_Text>().FirstOrDefault(t => t.text == text && t.gameObject.activeInHierarchy);
+    static TMPro.TMP_Text Label(string text) => World.Shown(text).FirstOrDefault();
 
     [Fact]
     public void SpectatorBoxListsTheSlotsJoinsAndSavesItsSpotWhenDragged()
@@ -491,7 +489,7 @@ public class GuestTests
         try
         {
             HostWrites("brarafen_t_slots", "2");
-            Assert.Equal(2, Object.FindObjectsOfType<TMPro.TMP_Text>().Count(t => t.text == "open" && t.gameObject.activeInHierarchy));
+            Assert.Equal(2, World.Shown("open").Count());
             UnityEngine.EventSystems.EventSystem.Click(Label("join").gameObject);
             Assert.EndsWith(":spec", Steamworks.SteamMatchmaking.Lobbies[LobbyId].MemberData[Steamworks.SteamUser.Me]["brarafen_t_seat"]);
             HostWrites("brarafen_t_spec", Steamworks.SteamUser.Me.ToString());

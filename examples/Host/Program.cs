@@ -35,7 +35,7 @@ static class Host
             switch (s[0])
             {
                 case "frames": for (int i = 0; i < int.Parse(arg); i++) Engine.Frame(); break;
-                case "wait": System.Threading.Thread.Sleep((int)(float.Parse(arg) * 1000)); Time.Pass(float.Parse(arg)); Engine.Frame(); break;
+                case "wait": var secs = float.Parse(arg); System.Threading.Thread.Sleep((int)(secs * 1000)); Time.Pass(secs); Engine.Frame(); break;
                 case "press": Input.Press(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "release": Input.Release(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "chat": PauseManager.Instance.chatting = arg == "on"; break;
@@ -83,7 +83,8 @@ static class Host
                 case "round": GameManager.Instance.RpcLogic___AchievementTakeResult_451821701(int.Parse(arg), new int[0]); Engine.Frame(); break;
                 case "map":
                     var rounds = UnityEngine.Object.FindObjectOfType<RoundManager>() ?? new GameObject("rounds").AddComponent<RoundManager>();
-                    rounds.NextRoundCall(int.Parse(arg), int.Parse(arg) == 0, int.Parse(arg));
+                    var team = int.Parse(arg);
+                    rounds.NextRoundCall(team, team == 0, team);
                     Engine.Frame();
                     Console.WriteLine("round screen: " + rounds.Shown);
                     break;
@@ -135,7 +136,7 @@ static class Host
     static GameObject Find(string label)
     {
         int n = 1, at = label.LastIndexOf(" #");
-        if (at > 0 && int.TryParse(label[(at + 2)..], out n)) label = label[..at]; else n = 1;
+        if (at > 0 && int.TryParse(label[(at + 2)..], out var nth)) { n = nth; label = label[..at]; }
         var all = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.activeInHierarchy);
         var t = all.Where(t => t.GetComponent<TMPro.TMP_Text>()?.text == label).Skip(n - 1).FirstOrDefault() ?? all.FirstOrDefault(t => t.name == label);
         if (t == null) throw new Exception("nothing shown is labelled " + label);
