@@ -144,11 +144,13 @@ namespace BepInEx.Configuration
         internal void Load(T v) => _value = v;
     }
 
-    // Entries are kept in the order bound; the file is read when an entry is bound and written
-    // whenever a value changes.
+    // Entries are kept in the order bound; the file is read once, when the first entry is bound,
+    // and written whenever a value changes. Values of entries not bound yet are kept and written
+    // back until they are bound.
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         readonly List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> entries = new List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
+        Dictionary<ConfigDefinition, string> orphans;
         public string ConfigFilePath { get; }
         public ConfigFile(string path) { ConfigFilePath = path; }
 
@@ -160,23 +162,25 @@ namespace BepInEx.Configuration
             if (had != null) return (ConfigEntry<T>)had;
             var entry = new ConfigEntry<T> { ConfigFile = this, Definition = def, Description = description, DefaultValue = fallback };
             entry.Load(fallback);
-            if (Saved().TryGetValue(def.ToString(), out var text))
-                try { entry.Load((T)Parse(text, typeof(T))); } catch (FormatException) { }
+            orphans ??= Saved();
+            if (orphans.Remove(def, out var text))
+                try { var v = Parse(text, typeof(T)); entry.Load((T)(description?.AcceptableValues?.Clamp(v) ?? v)); }
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException) { }
             entries.Add(new KeyValuePair<ConfigDefinition, ConfigEntryBase>(def, entry));
             Save();
             return entry;
         }
 
-        Dictionary<string, string> Saved()
+        Dictionary<ConfigDefinition, string> Saved()
         {
-            var d = new Dictionary<string, string>();
+            var d = new Dictionary<ConfigDefinition, string>();
             if (!File.Exists(ConfigFilePath)) return d;
             string section = "";
             foreach (var line in File.ReadAllLines(ConfigFilePath))
             {
                 var l = line.Trim();
                 if (l.StartsWith("[") && l.EndsWith("]")) section = l.Substring(1, l.Length - 2);
-                else if (!l.StartsWith("#") && l.Contains(" = ")) { int i = l.IndexOf(" = "); d[section + "." + l.Substring(0, i)] = l.Substring(i + 3); }
+                else if (!l.StartsWith("#") && l.Contains(" = ")) { int i = l.IndexOf(" = "); d[new ConfigDefinition(section, l.Substring(0, i))] = l.Substring(i + 3); }
             }
             return d;
         }
@@ -198,13 +202,15 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            foreach (var g in entries.GroupBy(e => e.Key.Section))
+            var all = entries.Select(e => (e.Key, e.Value.Description, Text: Show(e.Value.BoxedValue)))
+                .Concat((orphans ?? new Dictionary<ConfigDefinition, string>()).Select(o => (o.Key, Description: (ConfigDescription)null, Text: o.Value)));
+            foreach (var g in all.GroupBy(e => e.Key.Section))
             {
                 sb.Append('[').Append(g.Key).AppendLine("]");
                 foreach (var e in g)
                 {
-                    if (e.Value.Description != null) sb.Append("## ").AppendLine(e.Value.Description.Description);
-                    sb.Append(e.Key.Key).Append(" = ").AppendLine(Show(e.Value.BoxedValue));
+                    if (e.Description != null) sb.Append("## ").AppendLine(e.Description.Description);
+                    sb.Append(e.Key.Key).Append(" = ").AppendLine(e.Text);
                 }
                 sb.AppendLine();
             }
