@@ -433,14 +433,6 @@ internal static class UI
 
     // a button: Default puts the color at 0.14 behind it, filled it IS the color and its text
     // wears OnFill
-    internal static Button BtnAt(Transform parent, string text, float size, UnityAction onClick,
-        float x, float y, float w, float h, bool filled = false)
-    {
-        var b = Btn(parent, text, size, onClick, filled);
-        At(b.transform, x, y, w, h);
-        return b;
-    }
-
     internal static Button Btn(Transform parent, string text, float size, UnityAction onClick, bool filled = false)
     {
         var img = Panel(parent, filled ? Txt : Tint(0.14f), RoundSmall);
@@ -480,6 +472,14 @@ internal static class UI
             t.margin = filled ? Vector4.zero : new Vector4(16, 0, 16, 0);
         }
         return btn;
+    }
+
+    internal static Button BtnAt(Transform parent, string text, float size, UnityAction onClick,
+        float x, float y, float w, float h, bool filled = false)
+    {
+        var b = Btn(parent, text, size, onClick, filled);
+        At(b.transform, x, y, w, h);
+        return b;
     }
 
     internal static void SetColors(Selectable sel, ColorBlock cb)

@@ -155,12 +155,13 @@ public class MapsManager : MonoBehaviour
 {
     public class Playlist { public string Name; public string[] Maps; }
     public static MapsManager Instance;
-    // The player's own playlist, and the game's maps.
+    // The player's own playlist, picked, and the game's maps.
     public List<Playlist> Playlists = new List<Playlist> { new Playlist { Name = "my maps", Maps = new[] { "Castle", "Dock", "Mill" } } };
-    public int activePlaylistIndex = -1;
+    public int activePlaylistIndex = 0;
     public Dictionary<string, int> allMapsDict = new Dictionary<string, int> { ["Castle"] = 0, ["Dock"] = 1, ["Mill"] = 2, ["Tower"] = 3 };
     public int Saves;
     void Awake() => Instance = this;
+    void Start() => SetActivePlaylist(activePlaylistIndex);
     public void AddPlaylistWithoutUpdate(string[] maps, string name) => Playlists.Add(new Playlist { Name = name, Maps = maps });
     // The picked playlist's maps become the ones played.
     public void SetActivePlaylist(int i)

@@ -35,7 +35,7 @@ static class Host
             switch (s[0])
             {
                 case "frames": for (int i = 0; i < int.Parse(arg); i++) Engine.Frame(); break;
-                case "wait": var secs = float.Parse(arg); System.Threading.Thread.Sleep((int)(secs * 1000)); Time.Pass(secs); Engine.Frame(); break;
+                case "wait": Wait(float.Parse(arg)); break;
                 case "press": Input.Press(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "release": Input.Release(Enum.Parse<KeyCode>(arg)); Engine.Frame(); break;
                 case "chat": PauseManager.Instance.chatting = arg == "on"; break;
@@ -96,6 +96,19 @@ static class Host
         }
     }
 
+    // S real seconds pass with frames running all along, about one every 1/30 s, each as long as
+    // the real time since the last, as in the game.
+    static void Wait(float secs)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (double last = 0, now; last < secs; last = now)
+        {
+            System.Threading.Thread.Sleep(33);
+            now = Math.Min(clock.Elapsed.TotalSeconds, secs);
+            Engine.Frame((float)(now - last));
+        }
+    }
+
     // Another member joins ("add STEAM NAME [VERSION]"), leaves ("remove STEAM") or sets their own
     // member data as their plugin would ("data STEAM KEY VALUE").
     static void Member(string[] a)
@@ -146,7 +159,12 @@ static class Host
     // The renderer's stand-in: every active text and button, indented by depth, with where it is.
     static void Print()
     {
-        Console.WriteLine("scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + (PauseManager.Instance.inMainMenu ? ", main menu" : ", in a match"));
+        Console.WriteLine("scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + (PauseManager.Instance.inMainMenu ? ", main menu" : ", in a match")
+            + (PauseManager.Instance.pause ? ", paused" : ""));
+        var mm = MapsManager.Instance;
+        Console.WriteLine("playlists " + string.Join(", ", mm.Playlists.Select((p, i) => (i == mm.activePlaylistIndex ? "*" : "") + Updater.Plain(p.Name))));
+        Console.WriteLine("maps to play " + string.Join(", ", SceneMotor.Instance.PlayListMaps));
+        Console.WriteLine("swapper " + (WeaponRemapper.SelectedPreset != null ? Updater.Plain(WeaponRemapper.SelectedPreset.Name) : "none"));
         if (SteamMatchmaking.Lobbies.TryGetValue(LobbyId, out var l) && SteamLobby.Instance.inSteamLobby)
         {
             Console.WriteLine("lobby " + string.Join(", ", l.Data.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value)));
