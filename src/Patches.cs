@@ -479,18 +479,19 @@ internal static class Patches
     private static readonly FieldInfo StartButton =
         AccessTools.Field(typeof(LobbyController), "StartGameButton");
     /// <summary>
-    /// The game's Update runs with PlayerIdNumber at 0. The real number goes to Lobby.Place in the
-    /// postfix, and the finalizer restores it even when Update throws.
+    /// For an entry Lobby takes, the game's Update runs with PlayerIdNumber at 0. The real number
+    /// goes to Lobby.Place in the postfix, and the finalizer restores it even when Update throws.
+    /// Any other entry is placed by the game and handed to Lobby.Leave.
     /// </summary>
     private static void ItemPrefix(PlayerListItem __instance, out int __state)
     {
         __state = __instance.PlayerIdNumber;
-        __instance.PlayerIdNumber = 0;
+        if (Lobby.Takes(__state)) __instance.PlayerIdNumber = 0;
     }
 
     private static void ItemPostfix(PlayerListItem __instance, int __state)
     {
-        try { Lobby.Place(__instance, __state); }
+        try { if (Lobby.Takes(__state)) Lobby.Place(__instance, __state); else Lobby.Leave(__instance); }
         catch (Exception e) { TournamentPlugin.LogErrorOnce(e); }
     }
 

@@ -116,8 +116,24 @@ public class PlayerListItem : MonoBehaviour
     public int PlayerIdNumber;
     public string PlayerName = "";
     TMP_Dropdown teamIdDropdown;
-    // The row sits at its seat in the list.
-    void Update() => transform.localPosition = new Vector3(0, -40 * PlayerIdNumber, 0);
+    // The team dropdown lists the lobby's four teams, "team 1" first; picking one puts the player
+    // on it, in team play.
+    void Awake()
+    {
+        teamIdDropdown = gameObject.AddComponent<TMP_Dropdown>();
+        for (int t = 0; t < 4; t++) teamIdDropdown.options.Add(new TMP_Dropdown.OptionData("team " + (t + 1)));
+        teamIdDropdown.onValueChanged.AddListener(t => { ScoreManager.Instance.SetTeam(PlayerIdNumber, t); GameManager.Instance.playingTeams = true; });
+    }
+    void Start() { int t = ScoreManager.Instance.GetTeamId(PlayerIdNumber); if (t < teamIdDropdown.options.Count) teamIdDropdown.SetValueWithoutNotify(t); }
+    // The row sits at its seat: seat 0 at the host's anchor, seat N at client anchor N-1, in the
+    // list or the tab view.
+    void Update()
+    {
+        var lc = LobbyController.Instance;
+        bool tab = transform.parent.name == "-- TAB SCREEN --";
+        transform.position = (PlayerIdNumber == 0 ? tab ? lc.tabhostPosition : lc.hostPosition
+            : (tab ? lc.tabclientPosition : lc.clientPosition)[PlayerIdNumber - 1]).position;
+    }
 }
 
 public class PlayerListItems { public PlayerListItem PlayerListItem, PlayerListItemTab; }
@@ -138,17 +154,33 @@ public class LobbyController : MonoBehaviour
     public GameObject PlayerListViewContent;
     public Dictionary<ulong, PlayerListItems> Steamidtolistiem = new Dictionary<ulong, PlayerListItems>();
     public Transform[] clientPosition = new Transform[0], tabclientPosition = new Transform[0];
-    Transform hostPosition, tabhostPosition;
+    internal Transform hostPosition, tabhostPosition;
     Button StartGameButton;
     void Awake() => Instance = this;
-    // The start button is on once every member is ready.
+    // Each player has a row in the list and one in the tab view, and loses both on leaving. The
+    // start button is on once every member is ready.
     public void UpdatePlayerList()
     {
         var all = ClientInstance.playerInstances.Values.Where(c => c != null).ToList();
+        foreach (var c in all.Where(c => !Steamidtolistiem.ContainsKey(c.PlayerSteamID)))
+            Steamidtolistiem[c.PlayerSteamID] = new PlayerListItems { PlayerListItem = Row(c, PlayerListViewContent.transform), PlayerListItemTab = Row(c, tabhostPosition.parent) };
+        foreach (var gone in Steamidtolistiem.Where(kv => !all.Any(c => c.PlayerSteamID == kv.Key)).ToList())
+        {
+            Destroy(gone.Value.PlayerListItem.gameObject);
+            Destroy(gone.Value.PlayerListItemTab.gameObject);
+            Steamidtolistiem.Remove(gone.Key);
+        }
         if (SteamLobby.Instance != null) SteamLobby.Instance.AllReady = all.Count > 0 && all.All(c => c.Ready);
         if (StartGameButton != null) StartGameButton.interactable = SteamLobby.Instance != null && SteamLobby.Instance.AllReady;
     }
     public void ReadyPlayer() { if (LocalPlayerController != null) LocalPlayerController.ServerSetPlayerReadyState(!LocalPlayerController.Ready); }
+    static PlayerListItem Row(ClientInstance c, Transform parent)
+    {
+        var row = new GameObject("row " + c.PlayerName).AddComponent<PlayerListItem>();
+        row.PlayerSteamID = c.PlayerSteamID; row.PlayerIdNumber = c.PlayerId; row.PlayerName = c.PlayerName;
+        row.transform.SetParent(parent);
+        return row;
+    }
 }
 
 public class MapsManager : MonoBehaviour
@@ -258,7 +290,7 @@ public class GameManager : NetworkBehaviour
     public float timeTillStart = 3;
     public HashSet<NetworkConnection> NetworkConnectionsReady = new HashSet<NetworkConnection>();
     public HashSet<NetworkConnection> ConnectionsToStartGame = new HashSet<NetworkConnection>();
-    bool playingTeams;
+    internal bool playingTeams;
     public int[] AliveTeams = new int[0];
     void Awake() => Instance = this;
     public int[] GetAliveTeams() => AliveTeams = alivePlayers.Select(p => ScoreManager.Instance.GetTeamId(p)).Distinct().ToArray();
@@ -433,6 +465,31 @@ public static class MainMenu
         var menu = new GameObject("lobby menu").AddComponent<LobbyController>();
         menu.PlayerListViewContent = new GameObject("player list");
         menu.PlayerListViewContent.transform.SetParent(menu.transform);
+        // The host's anchor and three client anchors in the list and in the tab view, and a
+        // character preview at each of the four seats.
+        var tab = new GameObject("-- TAB SCREEN --").transform;
+        tab.SetParent(menu.transform);
+        Transform Spot(string name, Transform parent, Vector3 at)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent);
+            t.position = at;
+            return t;
+        }
+        menu.hostPosition = Spot("host", menu.PlayerListViewContent.transform, new Vector3(-600, 300, 0));
+        menu.tabhostPosition = Spot("host", tab, new Vector3(0, 300, 0));
+        menu.clientPosition = Enumerable.Range(1, 3).Select(i => Spot("client " + i, menu.PlayerListViewContent.transform, new Vector3(-600, 300 - 60 * i, 0))).ToArray();
+        menu.tabclientPosition = Enumerable.Range(1, 3).Select(i => Spot("client " + i, tab, new Vector3(0, 300 - 60 * i, 0))).ToArray();
+        menu.previews = Enumerable.Range(0, 4).Select(i =>
+        {
+            var p = new GameObject("preview " + i).AddComponent<AboubiPreviewLobby>();
+            p.transform.SetParent(menu.transform);
+            p.parentObj = Spot("seat " + i, menu.transform, new Vector3(2 * i - 3, 0, 5));
+            p.transform.position = p.parentObj.position;
+            p.previewObject = new GameObject("aboubi");
+            p.previewObject.transform.SetParent(p.transform);
+            return p;
+        }).ToArray();
     }
 
     // A player's row in the lobby: the network object and client instance the game spawns.
@@ -446,6 +503,7 @@ public static class MainMenu
         ClientInstance.playerInstances[id] = c;
         SteamLobby.Instance.players.Add(o);
         if (steam == SteamUser.Me && LobbyController.Instance != null) LobbyController.Instance.LocalPlayerController = c;
+        LobbyController.Instance?.UpdatePlayerList();
         return c;
     }
 

@@ -69,9 +69,11 @@ namespace TMPro
     {
         public class OptionData { public string text; public OptionData(string t) { text = t; } }
         public List<OptionData> options = new List<OptionData>();
-        public int value;
+        int _value;
+        // Picking an option tells the listeners; SetValueWithoutNotify doesn't.
+        public int value { get => _value; set { if (_value == value) return; _value = value; onValueChanged.Invoke(value); } }
         public UnityEngine.Events.UnityEvent<int> onValueChanged = new UnityEngine.Events.UnityEvent<int>();
-        public void SetValueWithoutNotify(int v) => value = v;
+        public void SetValueWithoutNotify(int v) => _value = v;
         public void RefreshShownValue() { }
     }
 }

@@ -150,6 +150,37 @@ public class SeatTests
         }
     }
 
+    [Fact]
+    public void SpectatorsRowsAndPreviewAreHiddenAndTheFightersAfterThemMoveUpUntilTheyPlayAgain()
+    {
+        var me = Steamworks.SteamUser.Me;
+        MainMenu.Lobby(906, me);
+        for (int i = 0; i < 4; i++) MainMenu.Player(i, i == 0 ? me : 700UL + (ulong)i, "P" + i);
+        var lc = LobbyController.Instance;
+        PlayerListItems Rows(int id) => lc.Steamidtolistiem[ClientInstance.playerInstances[id].PlayerSteamID];
+        try
+        {
+            World.Frames(3);
+            LobbyState.MarkSpectator(701);
+            World.Frames(3);
+            Assert.Equal(Vector3.zero, Rows(1).PlayerListItem.transform.localScale);
+            Assert.Equal(Vector3.zero, Rows(1).PlayerListItemTab.transform.localScale);
+            Assert.Equal(Vector3.zero, lc.previews[1].transform.localScale);
+            for (int id = 2; id < 4; id++)
+            {
+                Assert.Equal(lc.clientPosition[id - 2].position, Rows(id).PlayerListItem.transform.position);
+                Assert.Equal(lc.tabclientPosition[id - 2].position, Rows(id).PlayerListItemTab.transform.position);
+                Assert.Equal(lc.previews[id - 1].parentObj.position, lc.previews[id].transform.position);
+            }
+            LobbyState.UnmarkSpectator(701);
+            World.Frames(3);
+            Assert.Equal(Vector3.one, Rows(1).PlayerListItem.transform.localScale);
+            Assert.Equal(lc.clientPosition[0].position, Rows(1).PlayerListItem.transform.position);
+            Assert.Equal(lc.previews[3].parentObj.position, lc.previews[3].transform.position);
+        }
+        finally { World.Home(); }
+    }
+
     static FishNet.Object.NetworkObject Joiner(ulong steam)
     {
         var o = new GameObject("joiner").AddComponent<FishNet.Object.NetworkObject>();
@@ -401,6 +432,49 @@ public class BanTests
         {
             SceneMotor.Instance.PlayListMaps.Clear();
             Updater.PlaylistCode = code;
+            if (Panel.IsOpen) Panel.Toggle();
+            World.Home();
+        }
+    }
+}
+
+public class TeamCaptainTests
+{
+    public TeamCaptainTests() => World.Up();
+
+    [Fact]
+    public void InA2v2ANewCaptainReplacesTheirTeammateNotTheOtherTeamsCaptain()
+    {
+        var me = Steamworks.SteamUser.Me;
+        MainMenu.Lobby(907, me);
+        var steam = new[] { me, 711UL, 712UL, 713UL };
+        for (int i = 0; i < 4; i++) MainMenu.Player(i, steam[i], "P" + i).Ready = true;
+        var lc = LobbyController.Instance;
+        var code = Updater.PlaylistCode;
+        Updater.PlaylistCode = PageTests.Code("{\"name\":\"Cup\",\"maps\":[\"Mill\",\"Castle\",\"Dock\"]}");
+        try
+        {
+            // Teams picked in the list rows' dropdowns, as a player does; the tab rows follow.
+            World.Frames(1);
+            for (int i = 1; i < 4; i++) lc.Steamidtolistiem[steam[i]].PlayerListItem.GetComponent<TMPro.TMP_Dropdown>().value = i / 2;
+            Time.Pass(1.1f);
+            World.Frames(2);
+            Assert.Equal(1, lc.Steamidtolistiem[steam[3]].PlayerListItemTab.GetComponent<TMPro.TMP_Dropdown>().value);
+            foreach (var c in new[] { steam[1], steam[2], steam[3] }) { LobbyState.MakeCaptain(c); World.Frames(1); }
+            Assert.Equal(new[] { steam[1], steam[3] }, LobbyState.Captains.OrderBy(c => c));
+            LobbyState.StartBans(1);
+            World.Frames(2);
+            Assert.Equal(new[] { steam[1], steam[3] }, LobbyState.Ban.Caps);
+            LobbyState.MakeCaptain(me);
+            World.Frames(2);
+            Assert.Equal(new[] { me, steam[3] }, LobbyState.Ban.Caps);
+        }
+        finally
+        {
+            Updater.PlaylistCode = code;
+            ScoreManager.Instance.PlayerIdToTeamId.Clear();
+            ScoreManager.Instance.TeamIdToPlayerIds.Clear();
+            typeof(GameManager).GetField("playingTeams", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(GameManager.Instance, false);
             if (Panel.IsOpen) Panel.Toggle();
             World.Home();
         }

@@ -57,6 +57,12 @@ static class Host
                     break;
                 case "lobbydata": var ld = arg.Split(' ', 2); SteamMatchmaking.Lobbies[LobbyId].Data[ld[0]] = ld.Length > 1 ? ld[1] : ""; Engine.Frame(); break;
                 case "member": Member(arg.Split(' ')); Engine.Frame(); break;
+                case "team":
+                    // As picking "team N" in that player's dropdown on the lobby list.
+                    var tm = arg.Split(' ');
+                    LobbyController.Instance.Steamidtolistiem[ulong.Parse(tm[0])].PlayerListItem.GetComponent<TMPro.TMP_Dropdown>().value = int.Parse(tm[1]) - 1;
+                    Engine.Frame();
+                    break;
                 case "ready": foreach (var c in ClientInstance.playerInstances.Values) c.ServerSetPlayerReadyState(true); Engine.Frame(); break;
                 case "spawn":
                     // Each client's PlayerManager spawns its body; one left without a body watches
@@ -140,6 +146,7 @@ static class Host
                 SteamLobby.Instance.players.Remove(c.NetworkObject);
                 UnityEngine.Object.Destroy(c.gameObject);
             }
+            LobbyController.Instance?.UpdatePlayerList();
         }
         else SteamMatchmaking.SetMemberData(LobbyId, steam, a[2], a.Length > 3 ? a[3] : "");
     }
@@ -170,9 +177,26 @@ static class Host
             Console.WriteLine("lobby " + string.Join(", ", l.Data.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value)));
             foreach (var m in l.MemberData) Console.WriteLine("member " + m.Key + ": " + string.Join(", ", m.Value.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value)));
         }
+        var lc = LobbyController.Instance;
+        if (lc != null)
+        {
+            // Each lobby row and preview, by the anchor or seat it stands on.
+            foreach (var row in lc.Steamidtolistiem.Values.SelectMany(r => new[] { r.PlayerListItem, r.PlayerListItemTab }))
+            {
+                var team = row.GetComponent<TMPro.TMP_Dropdown>();
+                Console.WriteLine("row " + row.PlayerName + (row.transform.parent.name == "-- TAB SCREEN --" ? " (tab)" : "") + ", " + team.options[team.value].text + ": "
+                    + Where(row.transform, row.transform.parent.Cast<Transform>().Where(a => a.GetComponent<PlayerListItem>() == null)));
+            }
+            for (int i = 0; i < lc.previews.Length; i++)
+                Console.WriteLine("preview " + i + " (" + (ClientInstance.playerInstances.TryGetValue(i, out var c) ? c.PlayerName : "nobody") + "): "
+                    + Where(lc.previews[i].transform, lc.previews.Select(p => p.parentObj).Where(s => s != null)));
+        }
         foreach (var g in UnityEngine.Object.FindObjectsOfType<Canvas>().Select(c => c.gameObject)) Tree(g.transform, 0);
         foreach (var d in GUI.Drawn) Console.WriteLine("gui " + d);
     }
+
+    static string Where(Transform t, System.Collections.Generic.IEnumerable<Transform> spots) =>
+        t.localScale == Vector3.zero ? "hidden" : "at " + (spots.FirstOrDefault(s => s.position == t.position)?.name ?? t.position.ToString());
 
     static void Tree(Transform t, int depth)
     {
