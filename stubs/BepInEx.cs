@@ -144,15 +144,15 @@ namespace BepInEx.Configuration
         internal void Load(T v) => _value = v;
     }
 
-    // Entries are kept in the order bound; the file is read once, when the first entry is bound,
-    // and written whenever a value changes. Values of entries not bound yet are kept and written
-    // back until they are bound.
+    // Entries are kept in the order bound; the file is read once, when it is opened, and written
+    // whenever a value changes. Values of entries not bound yet are kept and written back until
+    // they are bound.
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         readonly List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> entries = new List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
-        Dictionary<ConfigDefinition, string> orphans;
+        readonly Dictionary<ConfigDefinition, string> orphans;
         public string ConfigFilePath { get; }
-        public ConfigFile(string path) { ConfigFilePath = path; }
+        public ConfigFile(string path) { ConfigFilePath = path; orphans = Saved(); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T fallback, string description) => Bind(section, key, fallback, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T fallback, ConfigDescription description = null)
@@ -162,7 +162,6 @@ namespace BepInEx.Configuration
             if (had != null) return (ConfigEntry<T>)had;
             var entry = new ConfigEntry<T> { ConfigFile = this, Definition = def, Description = description, DefaultValue = fallback };
             entry.Load(fallback);
-            orphans ??= Saved();
             if (orphans.Remove(def, out var text))
                 try { var v = Parse(text, typeof(T)); entry.Load((T)(description?.AcceptableValues?.Clamp(v) ?? v)); }
                 catch (Exception ex) when (ex is FormatException || ex is ArgumentException) { }
@@ -203,7 +202,7 @@ namespace BepInEx.Configuration
         {
             var sb = new StringBuilder();
             var all = entries.Select(e => (e.Key, e.Value.Description, Text: Show(e.Value.BoxedValue)))
-                .Concat((orphans ?? new Dictionary<ConfigDefinition, string>()).Select(o => (o.Key, Description: (ConfigDescription)null, Text: o.Value)));
+                .Concat(orphans.Select(o => (o.Key, Description: (ConfigDescription)null, Text: o.Value)));
             foreach (var g in all.GroupBy(e => e.Key.Section))
             {
                 sb.Append('[').Append(g.Key).AppendLine("]");
