@@ -234,7 +234,8 @@ namespace StraftatTournaments
                 border.Append(m.Steam).Append(m.Team)
                     .Append(LobbyState.IsSpectator(m.Steam) ? "s" : "")
                     .Append(m.Name)
-                    .Append(Avatar(m.Steam) != null ? "a" : "").Append(',');
+                    .Append(Avatar(m.Steam) != null ? "a" : "")
+                    .Append(LobbyState.ModOf(m.Steam)).Append(',');
             var bans = LobbyState.Ban;
             if (bans != null)
                 border.Append('|').Append(bans.Seq).Append(':')

@@ -232,7 +232,7 @@ namespace StraftatTournaments
             b.Append(LobbyState.PlayingTeams).Append(LobbyState.PlayersReady() ? 'R' : '-');
             foreach (var m in LobbyState.Members())
                 b.Append(m.Steam).Append(m.Team).Append(LobbyState.IsSpectator(m.Steam) ? "s" : "")
-                 .Append(m.Name).Append(Avatar(m.Steam) != null ? "a" : "").Append(',');
+                 .Append(m.Name).Append(Avatar(m.Steam) != null ? "a" : "").Append(LobbyState.ModOf(m.Steam)).Append(',');
             var bans = LobbyState.Ban;
             if (bans != null)
                 b.Append('|').Append(bans.Seq).Append(':').Append(bans.Banned.Count).Append(':')

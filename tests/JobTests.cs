@@ -40,6 +40,25 @@ public class JobTests
     }
 
     [Fact]
+    public void PanelRowFollowsAMembersModVersion()
+    {
+        const ulong lobbyId = 907, other = 602;
+        MainMenu.Lobby(lobbyId, Steamworks.SteamUser.Me);
+        Steamworks.SteamMatchmaking.Join(lobbyId, other);
+        MainMenu.Player(1, other, "Bob");
+        World.Key(KeyCode.F6);
+        try
+        {
+            Assert.True(Shown("no mod"));
+            Steamworks.SteamMatchmaking.SetMemberData(lobbyId, other, "brarafen_t_mod", TournamentPlugin.Version);
+            Time.Pass(1);
+            World.Frames(2);
+            Assert.False(Shown("no mod"));
+        }
+        finally { World.Key(KeyCode.F6); World.Home(); }
+    }
+
+    [Fact]
     public void PopupSaysForEightSeconds()
     {
         Popup.Say("Map bans", "your turn");
