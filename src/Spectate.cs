@@ -70,9 +70,9 @@ namespace StraftatTournaments
             if (t.parent != null) t.SetParent(null);
 
             if (Time.unscaledTime >= _nextFind) Find();
-            // A target that dies between refreshes is dropped at once instead of waiting for the
-            // next Find.
-            if (_target != null && !Alive(_target)) _target = null;
+            // A target that dies between refreshes is dropped at once, with the dead from the list,
+            // instead of waiting for the next Find.
+            if (_target != null && !Alive(_target)) { _target = null; _alive.RemoveAll(p => !Alive(p)); }
             if (_target == null && _alive.Count > 0)
             {
                 // If the list shrank, for example from 4 to 2 with _at at 3, this picks index 1.
