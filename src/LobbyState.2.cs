@@ -448,30 +448,34 @@ internal static class LobbyState
             ulong id = member.m_SteamID;
             present.Add(id);
             if (id == Me) continue;
-            if (!_firstSeen.ContainsKey(id)) _firstSeen[id] = Time.unscaledTime;
             // The member count includes the host; going over maxPlayers means someone is past the
-            // team seats.
-            if (count > lobby.maxPlayers) _over.Add(id);
+            // team seats. Only a joiner first seen then is tracked, not those already seated.
+            if (!_firstSeen.ContainsKey(id))
+            {
+                _firstSeen[id] = Time.unscaledTime;
+                if (count > lobby.maxPlayers) _over.Add(id);
+            }
             // Joiners get 1.5 s to publish their mod version. Those who do are taken off _over, so
             // leaving later won't be reported.
-            if (count > lobby.maxPlayers && Time.unscaledTime - _firstSeen[id] >= 1.5f && !_told.Contains(id))
+            if (count > lobby.maxPlayers && _over.Contains(id) && Time.unscaledTime - _firstSeen[id] >= 1.5f && !_told.Contains(id))
             {
                 if ((SteamMatchmaking.GetLobbyMemberData(Lobby, member, ModKey) ?? "") != "") _over.Remove(id);
                 else Tell(id);
             }
         }
-        // Leavers are collected first because removing from _over while iterating it would throw.
+        // Leavers are collected first because removing from _firstSeen while iterating it would throw.
         _gone.Clear();
-        foreach (ulong over in _over)
-            if (!present.Contains(over)) _gone.Add(over);
+        foreach (ulong seenId in _firstSeen.Keys)
+            if (!present.Contains(seenId)) _gone.Add(seenId);
         foreach (ulong left in _gone)
         {
-            _over.Remove(left);
             // Someone gone within 3 s of turning up while over the seats is reported as if sent
             // away, unless already told.
-            if (!_told.Contains(left) && _firstSeen.TryGetValue(left, out float seen) && Time.unscaledTime - seen < 3f) Tell(left);
-            // Forgetting the first-seen time means a rejoin starts a fresh grace period.
+            if (_over.Remove(left) && !_told.Contains(left) && _firstSeen.TryGetValue(left, out float seen) && Time.unscaledTime - seen < 3f) Tell(left);
+            // Forgetting the first-seen time and the last answered ask means a rejoin starts a
+            // fresh grace period and its asks count anew.
             _firstSeen.Remove(left);
+            _seatDone.Remove(left);
         }
     }
 

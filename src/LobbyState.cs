@@ -223,8 +223,8 @@ namespace StraftatTournaments {
         /// </summary>
         private static readonly HashSet<ulong> _told = new HashSet<ulong>();
         /// <summary>
-        /// Members seen while the lobby held more than its team seats and not yet shown to have the
-        /// mod.
+        /// Members first seen while the lobby held more than its team seats and not yet shown to
+        /// have the mod.
         /// </summary>
         private static readonly HashSet<ulong> _over = new HashSet<ulong>();
         /// <summary>
@@ -403,14 +403,16 @@ namespace StraftatTournaments {
                 ulong steam = id.m_SteamID;
                 here.Add(steam);
                 if (steam == Me) continue;
-                if (!_firstSeen.ContainsKey(steam)) _firstSeen[steam] = Time.unscaledTime;
-                // Over means the Steam lobby holds more members than the game's team seats. While
-                // that holds, every member other than Me is tracked.
+                // Over means the Steam lobby holds more members than the game's team seats. Only a
+                // member first seen while that holds is tracked, so those already seated aren't.
                 bool over = count > s.maxPlayers;
-                if (over) _over.Add(steam);
+                if (!_firstSeen.ContainsKey(steam)) {
+                    _firstSeen[steam] = Time.unscaledTime;
+                    if (over) _over.Add(steam);
+                }
                 // After 1.5 s in the lobby, a member with any ModKey value stops being tracked.
                 // One still without it is reported once.
-                if (over && Time.unscaledTime - _firstSeen[steam] >= 1.5f && !_told.Contains(steam)) {
+                if (over && _over.Contains(steam) && Time.unscaledTime - _firstSeen[steam] >= 1.5f && !_told.Contains(steam)) {
                     string mod = SteamMatchmaking.GetLobbyMemberData(Lobby, id, ModKey) ?? "";
                     // It has reported its version, so it's running the mod.
                     if (mod != "") _over.Remove(steam);
@@ -419,16 +421,16 @@ namespace StraftatTournaments {
             }
             // Someone over the limit who left within three seconds was likely turned away.
             _gone.Clear();
-            // Tracked members no longer in the member list are dropped from tracking.
-            foreach (ulong steam in _over) if (!here.Contains(steam)) _gone.Add(steam);
+            // Members no longer in the member list are dropped from tracking.
+            foreach (ulong steam in _firstSeen.Keys) if (!here.Contains(steam)) _gone.Add(steam);
             foreach (ulong steam in _gone) {
-                _over.Remove(steam);
                 float first;
-                // Reported only if they weren't reported already and left less than 3 s after
-                // first being seen. Their first-seen time is forgotten either way, so a rejoin
-                // starts the clock again.
-                if (!_told.Contains(steam) && _firstSeen.TryGetValue(steam, out first) && Time.unscaledTime - first < 3f) Tell(steam);
+                // Reported only if they were tracked, weren't reported already and left less than
+                // 3 s after first being seen. Their first-seen time and last seat request are
+                // forgotten either way, so a rejoin starts the clock again and may ask anew.
+                if (_over.Remove(steam) && !_told.Contains(steam) && _firstSeen.TryGetValue(steam, out first) && Time.unscaledTime - first < 3f) Tell(steam);
                 _firstSeen.Remove(steam);
+                _seatDone.Remove(steam);
             }
         }
 
