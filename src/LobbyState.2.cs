@@ -471,7 +471,7 @@ internal static class LobbyState
         {
             // Someone gone within 3 s of turning up while over the seats is reported as if sent
             // away, unless already told.
-            if (_over.Remove(left) && !_told.Contains(left) && _firstSeen.TryGetValue(left, out float seen) && Time.unscaledTime - seen < 3f) Tell(left);
+            if (_over.Remove(left) && !_told.Contains(left) && Time.unscaledTime - _firstSeen[left] < 3f) Tell(left);
             // Forgetting the first-seen time and the last answered ask means a rejoin starts a
             // fresh grace period and its asks count anew.
             _firstSeen.Remove(left);

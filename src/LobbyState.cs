@@ -424,11 +424,10 @@ namespace StraftatTournaments {
             // Members no longer in the member list are dropped from tracking.
             foreach (ulong steam in _firstSeen.Keys) if (!here.Contains(steam)) _gone.Add(steam);
             foreach (ulong steam in _gone) {
-                float first;
                 // Reported only if they were tracked, weren't reported already and left less than
                 // 3 s after first being seen. Their first-seen time and last seat request are
                 // forgotten either way, so a rejoin starts the clock again and may ask anew.
-                if (_over.Remove(steam) && !_told.Contains(steam) && _firstSeen.TryGetValue(steam, out first) && Time.unscaledTime - first < 3f) Tell(steam);
+                if (_over.Remove(steam) && !_told.Contains(steam) && Time.unscaledTime - _firstSeen[steam] < 3f) Tell(steam);
                 _firstSeen.Remove(steam);
                 _seatDone.Remove(steam);
             }
