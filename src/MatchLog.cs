@@ -134,9 +134,9 @@ namespace StraftatTournaments
 
             // Where in a frame the aim is turned, see FrameSpots.cs.
             FrameSpots.Who = () => _on && !_dead ? _me : null;
-            FrameSpots.Install(TournamentPlugin.I.gameObject);
+            FrameSpots.Install(TournamentPlugin.Instance.gameObject);
 
-            TournamentPlugin.I.StartCoroutine(SendSaved());
+            TournamentPlugin.Instance.StartCoroutine(SendSaved());
         }
 
         // Called around this game's own mouse look, so what the player does on the mouse is worked out separately from
@@ -745,7 +745,7 @@ namespace StraftatTournaments
             // Gzip, then Base64, so the log can go inside a JSON string.
             var file = Gzip(sb.ToString());
             TournamentPlugin.Log.LogInfo($"Match log: {_match}, {_events.Count} events, {_rowCount} aim samples, {file.Length / 1024} KB packed");
-            TournamentPlugin.I.StartCoroutine(Send(_match, key, file));
+            TournamentPlugin.Instance.StartCoroutine(Send(_match, key, file));
         }
 
         // The log is saved to disk first and only deleted once it has been accepted, so a failed send doesn't lose a match.

@@ -21,7 +21,7 @@ namespace StraftatTournaments
         public const string Version = "1.5.1";
 
         internal static BepInEx.Logging.ManualLogSource Log;
-        internal static TournamentPlugin I;
+        internal static TournamentPlugin Instance;
 
         // The panel key starts as F6 but is a config, if it's already taken.
         internal static ConfigEntry<KeyCode> PanelKey;
@@ -39,7 +39,7 @@ namespace StraftatTournaments
         {
             Log = Logger;
             Log.LogInfo($"{Name} {Version} loaded. Brarafen was here.");
-            I = this;
+            Instance = this;
 
             // Hidden and unsaved, so loading a new scene doesn't destroy this object and stop its
             // Update.

@@ -25,7 +25,7 @@ namespace StraftatTournaments
         /// Set in Awake, so these are null until the plugin has loaded.
         /// </summary>
         internal static ManualLogSource Log;
-        internal static TournamentPlugin I;
+        internal static TournamentPlugin Instance;
         internal static ConfigEntry<KeyCode> PanelKey;
         internal static ConfigEntry<string> Pool;
         internal static ConfigEntry<int> SpectatorSlots;
@@ -37,7 +37,7 @@ namespace StraftatTournaments
         {
             Log = Logger;
             Log.LogInfo("Straftat Tournaments " + Version + " loaded. Brarafen was here.");
-            I = this;
+            Instance = this;
             // Keeps the plugin's object out of the hierarchy view and out of saved scenes.
             gameObject.hideFlags = HideFlags.HideAndDontSave;
 

@@ -312,8 +312,8 @@ internal static class Updater
     // For "check now": send for the page again instead of waiting for the next check.
     internal static void CheckNow()
     {
-        if (TournamentPlugin.I != null)
-            TournamentPlugin.I.StartCoroutine(Fetch());
+        if (TournamentPlugin.Instance != null)
+            TournamentPlugin.Instance.StartCoroutine(Fetch());
     }
 
     // Takes in a page that came back from the server.

@@ -273,7 +273,7 @@ public class MatchLogTests
         var send = typeof(TournamentPlugin).Assembly.GetType("StraftatTournaments.MatchLog")
             .GetMethod("Send", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
         var dir = Path.Combine(Paths.ConfigPath, "StraftatTournaments-unsent");
-        TournamentPlugin.I.StartCoroutine((System.Collections.IEnumerator)send.Invoke(null,
+        TournamentPlugin.Instance.StartCoroutine((System.Collections.IEnumerator)send.Invoke(null,
             new object[] { match, new Newtonsoft.Json.Linq.JObject { ["match"] = match }, "H4sIAAAAAAAAA0tMSgYAwkEkNQMAAAA=" }));
         World.Frames(1);
         return Directory.GetFiles(dir).SingleOrDefault();
