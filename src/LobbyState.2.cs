@@ -99,7 +99,7 @@ internal static class LobbyState
             string who = steam == Me ? SteamFriends.GetPersonaName() : SteamFriends.GetFriendPersonaName(new CSteamID(steam));
             if (!string.IsNullOrWhiteSpace(who)) return who;
         }
-        catch (Exception ex) { TournamentPlugin.WarnOnce("Bans.NameOf", ex); }
+        catch (Exception ex) { TournamentPlugin.WarnOnce("LobbyState.NameOf", ex); }
         return "a player";
     }
 
@@ -173,7 +173,7 @@ internal static class LobbyState
             {
                 // clear our own stale requests and seat asks
                 try { SteamMatchmaking.SetLobbyMemberData(Lobby, ReqKey, ""); SteamMatchmaking.SetLobbyMemberData(Lobby, SeatKey, ""); }
-                catch (Exception ex) { TournamentPlugin.WarnOnce("Bans.Tick", ex); }
+                catch (Exception ex) { TournamentPlugin.WarnOnce("LobbyState.Tick", ex); }
             }
             // A host entering a lobby starts with no spectator seats open.
             if (lobby != 0 && IsHost) TournamentPlugin.SpectatorSlots.Value = 0;

@@ -99,7 +99,7 @@ namespace StraftatTournaments {
             try {
                 string n = steam == Me ? SteamFriends.GetPersonaName() : SteamFriends.GetFriendPersonaName(new CSteamID(steam));
                 if (!string.IsNullOrWhiteSpace(n)) return n;
-            } catch (Exception e) { TournamentPlugin.WarnOnce("Bans.NameOf", e); }
+            } catch (Exception e) { TournamentPlugin.WarnOnce("LobbyState.NameOf", e); }
             return "a player";
         }
 
@@ -579,7 +579,7 @@ namespace StraftatTournaments {
                     // Clears this member's old ban and seat requests in the new lobby, so a
                     // leftover string can't match a fresh race or seat ask.
                     try { SteamMatchmaking.SetLobbyMemberData(Lobby, ReqKey, ""); SteamMatchmaking.SetLobbyMemberData(Lobby, SeatKey, ""); }
-                    catch (Exception e) { TournamentPlugin.WarnOnce("Bans.Tick", e); }
+                    catch (Exception e) { TournamentPlugin.WarnOnce("LobbyState.Tick", e); }
                 }
                 // A lobby this client hosts starts with no spectator slots open.
                 if (lobby != 0 && IsHost) TournamentPlugin.SpectatorSlots.Value = 0;

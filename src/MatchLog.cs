@@ -567,7 +567,7 @@ namespace StraftatTournaments
             var ban = LobbyState.Ban;
             var me = LobbyState.Me;
             ulong owner = 0;
-            try { owner = SteamApps.GetAppOwner().m_SteamID; } catch (Exception e) { TournamentPlugin.WarnOnce("Fallen.Head", e); }
+            try { owner = SteamApps.GetAppOwner().m_SteamID; } catch (Exception e) { TournamentPlugin.WarnOnce("MatchLog.Head", e); }
 
             var o = new JObject
             {
@@ -787,7 +787,7 @@ namespace StraftatTournaments
             // one goes ahead.
             if (!_posting.Add(file)) yield break;
             string text = null;
-            try { text = File.ReadAllText(file); } catch (Exception e) { TournamentPlugin.WarnOnce("Fallen.Post", e); }
+            try { text = File.ReadAllText(file); } catch (Exception e) { TournamentPlugin.WarnOnce("MatchLog.Post", e); }
             if (text == null) { _posting.Remove(file); yield break; }
 
             using (var www = new UnityWebRequest(Url, "POST"))
@@ -805,7 +805,7 @@ namespace StraftatTournaments
                 if (bad) TournamentPlugin.Log.LogWarning("Match log not taken: " + www.downloadHandler.text);
                 else if (!ok) TournamentPlugin.Log.LogInfo("Match log not sent yet (" + (www.responseCode > 0 ? www.responseCode.ToString() : www.error) + "), trying again in a few minutes");
                 // The file is deleted only once it is accepted or refused for good.
-                if (ok || bad) { try { File.Delete(file); } catch (Exception e) { TournamentPlugin.WarnOnce("Fallen.Post", e); } }
+                if (ok || bad) { try { File.Delete(file); } catch (Exception e) { TournamentPlugin.WarnOnce("MatchLog.Post", e); } }
             }
             _posting.Remove(file);
         }
@@ -817,7 +817,7 @@ namespace StraftatTournaments
             if (sm == null) return o;
             // Teams are numbered from 1 in the log.
             try { foreach (var kv in sm.Points) o[(kv.Key + 1).ToString()] = kv.Value; }
-            catch (Exception e) { TournamentPlugin.WarnOnce("Fallen.Points", e); }
+            catch (Exception e) { TournamentPlugin.WarnOnce("MatchLog.Points", e); }
             return o;
         }
 
