@@ -626,8 +626,8 @@ namespace StraftatTournaments {
 
             // Every member, host included, publishes its mod version. Any value there is what
             // CheckJoiners and FillSpectatorSlots take as having the mod.
-            if ((SteamMatchmaking.GetLobbyMemberData(Lobby, SteamUser.GetSteamID(), ModKey) ?? "") != "1.6.1")
-                SteamMatchmaking.SetLobbyMemberData(Lobby, ModKey, "1.6.1");
+            if ((SteamMatchmaking.GetLobbyMemberData(Lobby, SteamUser.GetSteamID(), ModKey) ?? "") != TournamentPlugin.Version)
+                SteamMatchmaking.SetLobbyMemberData(Lobby, ModKey, TournamentPlugin.Version);
             StayReady();
             TeamBoxes();
         }
@@ -670,7 +670,7 @@ namespace StraftatTournaments {
 
         // The version of the mod a member reports, or "" without it.
         internal static string ModOf(ulong steam) =>
-            steam == Me ? "1.6.1" : !InLobby ? "" : SteamMatchmaking.GetLobbyMemberData(Lobby, new CSteamID(steam), ModKey) ?? "";
+            steam == Me ? TournamentPlugin.Version : !InLobby ? "" : SteamMatchmaking.GetLobbyMemberData(Lobby, new CSteamID(steam), ModKey) ?? "";
 
         // Orders two versions, falling back to plain text order.
         internal static int CompareVersions(string a, string b) {

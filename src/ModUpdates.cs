@@ -332,7 +332,7 @@ namespace StraftatTournaments
         /// 1.6.1, and "1.6.1" is not.
         /// </summary>
         private static bool Newer => _latest != null
-            && new Version(_latest) > new Version("1.6.1");
+            && new Version(_latest) > new Version(TournamentPlugin.Version);
 
         private static T Kept<T>(string name) where T : class, new()
         {
@@ -385,7 +385,7 @@ namespace StraftatTournaments
 
             if (!Newer) yield break;
             TournamentPlugin.Log.LogMessage(
-                "Straftat Tournaments " + _latest + " is out (you have 1.6.1).");
+                "Straftat Tournaments " + _latest + " is out (you have " + TournamentPlugin.Version + ").");
             // The new component's Awake decides right away whether it shows.
             host.gameObject.AddComponent<Notice>();
         }

@@ -720,7 +720,7 @@ namespace StraftatTournaments
                 if (my)
                 {
                     var none = UI.Btn(status.transform, "none", 18f, () => Click(
-                        () => LobbyState.RequestBan("-")), true);
+                        () => LobbyState.RequestBan(LobbyState.Bans.None)), true);
                     UI.At((RectTransform)none.transform, right - 120, 4, 120, 32);
                     UI.Center(none);
                     // The pass button takes 120 plus 8, so reset sits to its left.

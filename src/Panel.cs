@@ -667,7 +667,7 @@ namespace StraftatTournaments
                 if (myTurn)
                 {
                     // The server resolves this name the same way it does any other.
-                    UI.BtnAt(pane.transform, "none", 18, () => Click(() => LobbyState.RequestBan("-")),
+                    UI.BtnAt(pane.transform, "none", 18, () => Click(() => LobbyState.RequestBan(LobbyState.Bans.None)),
                         rx - 120, 4, 120, 32, true);
                     rx -= 120 + 8;
                 }

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace StraftatTournaments
 {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("kestrel.straftat.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModMenuBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class TournamentPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -59,7 +59,7 @@ namespace StraftatTournaments
             SpectatorBox  = Config.Bind("Spectators", "Spectator Box Spot", new Vector2(-1f, -1f), "Where the spectators box sits in the lobby. Drag it to move it, -1 puts it on the left.");
 
             // Soft dependency: the bridge is only called when the mod menu is actually loaded.
-            if (Chainloader.PluginInfos.ContainsKey("kestrel.straftat.modmenu"))
+            if (Chainloader.PluginInfos.ContainsKey(ModMenuBridge.Guid))
                 try { ModMenuBridge.Register(Config); }
                 catch (Exception e) { Log.LogWarning("Mod Menu page: " + e.Message); }
 

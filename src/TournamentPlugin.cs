@@ -14,7 +14,7 @@ namespace StraftatTournaments
 {
     // Tournament Tools: map pool, spectator slots and map bans for lobbies.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("kestrel.straftat.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModMenuBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class TournamentPlugin : BaseUnityPlugin
     {
         public const string Guid = "brarafen.straftat.straftattournaments";
@@ -62,7 +62,7 @@ namespace StraftatTournaments
 
             // The mod menu is only a soft dependency, so its page is registered only when the
             // chainloader has its GUID.
-            if (Chainloader.PluginInfos.ContainsKey("kestrel.straftat.modmenu"))
+            if (Chainloader.PluginInfos.ContainsKey(ModMenuBridge.Guid))
             {
                 try { ModMenuBridge.Register(Config); }
                 catch (Exception e) { Log.LogWarning("Mod Menu page: " + e.Message); }

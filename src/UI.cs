@@ -495,7 +495,7 @@ internal static class UI
         var go = new GameObject(name);
         UnityEngine.Object.DontDestroyOnLoad(go);
         // Nodes copy their parent's layer, so everything built under this canvas shares layer 31.
-        go.layer = 31;
+        go.layer = Blur.MenuLayer;
         var c = go.AddComponent<Canvas>();
         c.renderMode = RenderMode.ScreenSpaceCamera;
         c.worldCamera = Blur.MenuCamera(); // only one camera draws UI: the menu stacks would otherwise render it twice
