@@ -24,7 +24,7 @@ namespace StraftatTournaments
             if (glass == null)
             {
                 var go = new GameObject("DT_MenuCamera");
-                UnityEngine.Object.DontDestroyOnLoad(go);
+                Object.DontDestroyOnLoad(go);
                 // Placed far from the scene; the culling mask below already limits it to the menu
                 // layer.
                 go.transform.position = new Vector3(0, -6200, 0);
@@ -231,11 +231,11 @@ namespace StraftatTournaments
                 {
                     Result.Release();
                     // Safe to replace, since each Follower re-reads Result every frame.
-                    UnityEngine.Object.Destroy(Result);
+                    Object.Destroy(Result);
                 }
                 Result = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32)
                     { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp, name = "DT_Blur" };
-                UnityEngine.Object.DontDestroyOnLoad(Result);
+                Object.DontDestroyOnLoad(Result);
             }
 
             // Down in steps and back up, then ten passes at the result's size.

@@ -112,7 +112,7 @@ namespace StraftatTournaments
             if (_count > 0) _rows.Append(",\n");
             // Invariant culture keeps '.' as the decimal mark, since a ',' would split the JSON
             // value.
-            _rows.Append("    [").Append(System.Math.Round(ms, 1).ToString("0.0", CultureInfo.InvariantCulture))
+            _rows.Append("    [").Append(Math.Round(ms, 1).ToString("0.0", CultureInfo.InvariantCulture))
                  .Append(',').Append(i).Append(',').Append(down ? 1 : 0).Append(']');
             _count++;
         }
@@ -173,12 +173,12 @@ namespace StraftatTournaments
                 ["maxClicksPerSecond"] = best,
                 ["evenestRun"] = bestCount == 0 ? null : new JObject {
                     ["clicks"] = bestCount,
-                    ["meanGapMs"] = System.Math.Round(bestMean, 2),
-                    ["spread"] = System.Math.Round(bestSpread, 4)
+                    ["meanGapMs"] = Math.Round(bestMean, 2),
+                    ["spread"] = Math.Round(bestSpread, 4)
                 },
                 ["shortHolds"] = holds.Count,
-                ["shortHoldStdMs"] = holds.Count < 10 ? (double?)null : System.Math.Round(Std(holds), 2),
-                ["shortHoldMeanMs"] = holds.Count < 10 ? (double?)null : System.Math.Round(hmean, 2),
+                ["shortHoldStdMs"] = holds.Count < 10 ? (double?)null : Math.Round(Std(holds), 2),
+                ["shortHoldMeanMs"] = holds.Count < 10 ? (double?)null : Math.Round(hmean, 2),
                 ["bounces"] = _bounces,
                 ["leftThenRight"] = Pairs(L, R)
             };
@@ -200,8 +200,8 @@ namespace StraftatTournaments
             if (gaps.Count == 0) return new JObject { ["count"] = 0, ["together"] = same };
             return new JObject {
                 ["count"] = gaps.Count,
-                ["meanGapMs"] = System.Math.Round(gaps.Average(), 2),
-                ["stdMs"] = gaps.Count < 2 ? 0 : System.Math.Round(Std(gaps), 2),
+                ["meanGapMs"] = Math.Round(gaps.Average(), 2),
+                ["stdMs"] = gaps.Count < 2 ? 0 : Math.Round(Std(gaps), 2),
                 ["together"] = same
             };
         }

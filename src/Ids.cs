@@ -27,7 +27,7 @@ namespace StraftatTournaments
                         stored = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
                         PlayerPrefs.SetString(Key, stored); PlayerPrefs.Save();
                     }
-                    _pc = StraftatTournaments.MatchLog.Sha("straftat-tournaments|pc|" + stored).Substring(0, 24);
+                    _pc = MatchLog.Sha("straftat-tournaments|pc|" + stored).Substring(0, 24);
                 }
                 catch { _pc = ""; }
                 return _pc;

@@ -118,7 +118,7 @@ namespace StraftatTournaments {
         /// <summary>
         /// Returns 0 outside a lobby or when the Steam call throws.
         /// </summary>
-        internal static ulong HostId { get { try { return InLobby ? (ulong) SteamMatchmaking.GetLobbyOwner(Lobby).m_SteamID : 0UL; } catch { return 0UL; } } }
+        internal static ulong HostId { get { try { return InLobby ? SteamMatchmaking.GetLobbyOwner(Lobby).m_SteamID : 0UL; } catch { return 0UL; } } }
 
         // The host's Updater.Live, shared through the lobby.
         internal static bool HostLive;

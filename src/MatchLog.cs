@@ -697,7 +697,7 @@ namespace StraftatTournaments
 
             // The capacity is only a guess to spare regrowing.
             var sb = new StringBuilder(_rows.Length + _events.Count * 120 + 8192);
-            var json = ((JToken)full).ToString(Formatting.Indented);
+            var json = full.ToString(Formatting.Indented);
             // The whole object is written out indented and its closing brace cut off, so events,
             // aim rows and clicks can be added after it as text already built. This only works
             // while the last '}' in the text is the object's own closing brace.

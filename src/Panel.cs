@@ -1232,7 +1232,7 @@ namespace StraftatTournaments
         }
 
         // The - / value / + stepper used by the spectator slot count and the bans per captain.
-        private static void Stepper(RectTransform r, int value, System.Action down, System.Action up)
+        private static void Stepper(RectTransform r, int value, Action down, Action up)
         {
             // Laid out from the right: "-" at 516..556, the value box at 564..636, and "+" at
             // 644..684 inside a 692-wide row.
@@ -1249,7 +1249,7 @@ namespace StraftatTournaments
         }
 
         // Any press forces a rebuild on the next tick.
-        private static void Click(System.Action a)
+        private static void Click(Action a)
         {
             // An exception from the action is logged once and kept from escaping the UI event.
             try { a(); } catch (Exception e) { TournamentPlugin.LogErrorOnce(e); }

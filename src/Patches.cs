@@ -86,9 +86,8 @@ internal static class Patches
             prefix: new HarmonyMethod(m, nameof(EndRoundPrefix)),
             finalizer: new HarmonyMethod(m, nameof(Unhide)));
         _roundScreen = AccessTools.Method(typeof(RoundManager), "InterfaceSetup");
-        var show = AccessTools.Method(typeof(RoundManager), "InterfaceSetup");
-        if (show != null)
-            h.Patch(AccessTools.EnumeratorMoveNext(show),
+        if (_roundScreen != null)
+            h.Patch(AccessTools.EnumeratorMoveNext(_roundScreen),
                 prefix: new HarmonyMethod(m, nameof(StepPrefix)),
                 finalizer: new HarmonyMethod(m, nameof(StepEnd)));
         h.Patch(AccessTools.Method(typeof(ScoreManager), nameof(ScoreManager.GetTeamId)),
@@ -571,7 +570,7 @@ internal static class Patches
         try
         {
             if (LobbyState.Spectators.Count == 0 || RematchVoters == null) return;
-            if (!(RematchVoters.GetValue(__instance) is System.Collections.IEnumerable list)) return;
+            if (!(RematchVoters.GetValue(__instance) is IEnumerable list)) return;
             var remove = list.GetType().GetMethod("Remove");
             if (remove == null) return;
             var drop = new List<object>();

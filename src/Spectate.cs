@@ -22,12 +22,12 @@ namespace StraftatTournaments
         /// These give access to KillCam's non-public text fields by name, so Texts can write to the
         /// game's existing HUD.
         /// </summary>
-        static readonly AccessTools.FieldRef<KillCam, TMPro.TextMeshProUGUI> SwitchText =
-            AccessTools.FieldRefAccess<KillCam, TMPro.TextMeshProUGUI>("switchCamText");
-        static readonly AccessTools.FieldRef<KillCam, TMPro.TextMeshProUGUI> NameText =
-            AccessTools.FieldRefAccess<KillCam, TMPro.TextMeshProUGUI>("playerNameText");
-        static readonly AccessTools.FieldRef<KillCam, TMPro.TextMeshProUGUI> HpText =
-            AccessTools.FieldRefAccess<KillCam, TMPro.TextMeshProUGUI>("playerHpText");
+        static readonly AccessTools.FieldRef<KillCam, TextMeshProUGUI> SwitchText =
+            AccessTools.FieldRefAccess<KillCam, TextMeshProUGUI>("switchCamText");
+        static readonly AccessTools.FieldRef<KillCam, TextMeshProUGUI> NameText =
+            AccessTools.FieldRefAccess<KillCam, TextMeshProUGUI>("playerNameText");
+        static readonly AccessTools.FieldRef<KillCam, TextMeshProUGUI> HpText =
+            AccessTools.FieldRefAccess<KillCam, TextMeshProUGUI>("playerHpText");
 
         static readonly List<PlayerHealth> _alive = new List<PlayerHealth>();
         static float _nextFind;
