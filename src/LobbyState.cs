@@ -270,8 +270,8 @@ namespace StraftatTournaments {
             // Spectators sort after players, and each group is ordered by PlayerId. E.g. players 3
             // and 1 with spectator 2 come out as 1, 3, 2.
             all.Sort((a, b) => {
-                int so = IsSpectator(a.Steam) ? 1 : 0, sp = IsSpectator(b.Steam) ? 1 : 0;
-                return so != sp ? so.CompareTo(sp) : a.PlayerId.CompareTo(b.PlayerId);
+                int specA = IsSpectator(a.Steam) ? 1 : 0, specB = IsSpectator(b.Steam) ? 1 : 0;
+                return specA != specB ? specA.CompareTo(specB) : a.PlayerId.CompareTo(b.PlayerId);
             });
             return all;
         }

@@ -54,8 +54,8 @@ namespace StraftatTournaments
         private static float _lastYaw, _lastPitch;
         private static float _bucketEnd;
         private static bool _haveLast;
-        private static bool _bFired, _bOn;
-        private static float _bMy, _bMp, _bOy, _bOp;
+        private static bool _bucketFired, _bucketOnPlayer;
+        private static float _bucketMouseYaw, _bucketMousePitch, _bucketOtherYaw, _bucketOtherPitch;
         private static double _sumMouse, _sumOther;
         private static ulong _onTarget;
         private static float _onSince = -1f;
@@ -286,8 +286,8 @@ namespace StraftatTournaments
                 // Recording needs a live match, either this client's or the host's, in a lobby,
                 // and not as a spectator.
                 if (_done || (!Updater.Live && !LobbyState.HostLive) || !LobbyState.InLobby || Patches.Spectating()) return;
-                var ok = SceneMotor.Instance;
-                if (ok == null || ok.testMap) return;
+                var motor = SceneMotor.Instance;
+                if (motor == null || motor.testMap) return;
                 Begin();
             }
             Frame(pause);
@@ -305,7 +305,7 @@ namespace StraftatTournaments
             _events.Clear(); _rows.Length = 0; _rowCount = 0; _maps.Clear(); _seen.Clear();
             _paused = _game = _real = 0; _frames = 0; _worst = 0;
             _minScale = _maxScale = Time.timeScale;
-            _haveLast = false; _bucketEnd = 0; _bOp = _bOy = _bMp = _bMy = 0; _bFired = _bOn = false;
+            _haveLast = false; _bucketEnd = 0; _bucketOtherPitch = _bucketOtherYaw = _bucketMousePitch = _bucketMouseYaw = 0; _bucketFired = _bucketOnPlayer = false;
             _sumMouse = _sumOther = 0;
             _lastFired = -10; _teleported = 0; _teleports = 0;
             for (var j = 0; j < _when.Length; j++) _when[j] = 0;
@@ -436,7 +436,7 @@ namespace StraftatTournaments
                 if (now < before && before - now <= 10 && now >= 0)
                 {
                     _shots += before - now;
-                    _bFired = true;
+                    _bucketFired = true;
                 }
                 _ammo[w] = now;
             }
@@ -470,7 +470,7 @@ namespace StraftatTournaments
             // _onSince is when the crosshair came onto the current target, and -1 while it is on
             // no one.
             if (target != _onTarget) { _onTarget = target; _onSince = target != 0 ? t : -1; }
-            _bOn = _bOn || target != 0;
+            _bucketOnPlayer = _bucketOnPlayer || target != 0;
 
             var yaw = _me.transform.eulerAngles.y;
             var pitch = _me.rotationX;
@@ -478,15 +478,15 @@ namespace StraftatTournaments
             {
                 var moved = Mathf.DeltaAngle(_lastYaw, yaw);
                 var up = pitch - _lastPitch;
-                _bMy += _mouseYaw; _bMp += _mousePitch;
+                _bucketMouseYaw += _mouseYaw; _bucketMousePitch += _mousePitch;
                 // The frame's whole yaw change, less the mouse look and any teleport, is the
                 // turning that came from something else. It is wrapped again because the
                 // subtraction can leave -180..180: moved -175, teleported 180, mouse 5 gives -360,
                 // which wraps to 0.
-                _bOy += Mathf.DeltaAngle(0, moved - _mouseYaw - _teleported);
+                _bucketOtherYaw += Mathf.DeltaAngle(0, moved - _mouseYaw - _teleported);
                 // Pitch is taken as a plain difference, the same way LookPostfix takes it, so it
                 // is not wrapped.
-                _bOp += up - _mousePitch;
+                _bucketOtherPitch += up - _mousePitch;
             }
             _haveLast = true; _lastYaw = yaw; _lastPitch = pitch;
             _mouseYaw = _mousePitch = 0; _teleported = 0;
@@ -500,20 +500,20 @@ namespace StraftatTournaments
             {
                 if (_rowCount > 0) _rows.Append(",\n");
                 // Angles are written in hundredths of a degree, so 1.234 degrees is 123.
-                _rows.Append("    [").Append(Ms(t)).Append(',').Append(C(_bMy)).Append(',').Append(C(_bMp)).Append(',').Append(C(_bOy)).Append(',').Append(C(_bOp)).Append(',').Append(_bFired ? 1 : 0).Append(',').Append(_bOn ? 1 : 0).Append(',').Append(When()).Append(']');
+                _rows.Append("    [").Append(Ms(t)).Append(',').Append(Hundredths(_bucketMouseYaw)).Append(',').Append(Hundredths(_bucketMousePitch)).Append(',').Append(Hundredths(_bucketOtherYaw)).Append(',').Append(Hundredths(_bucketOtherPitch)).Append(',').Append(_bucketFired ? 1 : 0).Append(',').Append(_bucketOnPlayer ? 1 : 0).Append(',').Append(When()).Append(']');
                 _rowCount++;
             }
             // The shot time is set before the check, so a sample holding a shot is itself left
             // out, along with the 1.6 seconds after it.
-            if (_bFired) _lastFired = t;
+            if (_bucketFired) _lastFired = t;
             if (t - _lastFired > RecoilBack)
             {
                 for (var i = 0; i < _when.Length; i++) _when[i] += FrameSpots.Bucket[i];
-                _sumMouse += Mathf.Abs(_bMy) + Mathf.Abs(_bMp);
-                _sumOther += Mathf.Abs(_bOy) + Mathf.Abs(_bOp);
+                _sumMouse += Mathf.Abs(_bucketMouseYaw) + Mathf.Abs(_bucketMousePitch);
+                _sumOther += Mathf.Abs(_bucketOtherYaw) + Mathf.Abs(_bucketOtherPitch);
             }
-            _bOp = _bOy = _bMp = _bMy = 0; for (var i = 0; i < FrameSpots.Bucket.Length; i++) FrameSpots.Bucket[i] = 0;
-            _bFired = _bOn = false; _bucketEnd = t + Rate;
+            _bucketOtherPitch = _bucketOtherYaw = _bucketMousePitch = _bucketMouseYaw = 0; for (var i = 0; i < FrameSpots.Bucket.Length; i++) FrameSpots.Bucket[i] = 0;
+            _bucketFired = _bucketOnPlayer = false; _bucketEnd = t + Rate;
         }
 
         private static JObject WhenTotals()
@@ -837,7 +837,7 @@ namespace StraftatTournaments
         /// Seconds to whole milliseconds: 1.2345 becomes 1235.
         /// </summary>
         private static int Ms(float s) => Mathf.RoundToInt(s * 1000);
-        private static int C(float deg) => Mathf.RoundToInt(deg * 100);
+        private static int Hundredths(float deg) => Mathf.RoundToInt(deg * 100);
         private static double Round(float v) => Math.Round(v, 3);
 
         private static string Gzip(string text)

@@ -95,7 +95,7 @@ namespace StraftatTournaments
         /// <summary>
         /// The last built window height, which ClampMove uses for the vertical band.
         /// </summary>
-        private static float _top;
+        private static float _height;
         /// <summary>
         /// The last ban Seq that Tick saw. Starting at -1 means the first Tick only records the
         /// current Seq and never opens the window for a round already under way.
@@ -337,10 +337,10 @@ namespace StraftatTournaments
             const float h = 1080f;
             // With a 1920-unit canvas and a 748-wide window, the window may move up to (1920 -
             // 748) / 2 - 16 = 570 either way. Max(0) keeps a window wider than the canvas centred.
-            float bandX = Mathf.Max(0f, (w - _both) / 2f - 16f);
+            float bandX = Mathf.Max(0f, (w - _width) / 2f - 16f);
             // A 600-tall window gets (1080 - 600) / 2 - 16 = 224 units either way. It uses the
             // height from the last Finish.
-            float bandY = Mathf.Max(0f, (h - _top) / 2f - 16f);
+            float bandY = Mathf.Max(0f, (h - _height) / 2f - 16f);
             return new Vector2(Mathf.Clamp(m.x, -bandX, bandX), Mathf.Clamp(m.y, -bandY, bandY));
         }
 
@@ -532,18 +532,18 @@ namespace StraftatTournaments
             float actsLeft = Inner - Gap - total;
             // The buttons start over the name, so it keeps to what's left of the row.
             float narrow = Mathf.Min(52 + w, actsLeft) - 52 - Gap;
-            RectTransform acts_r = UI.Node("actions", r);
-            UI.At(acts_r, actsLeft, 4, total, Row - 8);
+            RectTransform actionsRow = UI.Node("actions", r);
+            UI.At(actionsRow, actsLeft, 4, total, Row - 8);
             float x = 0;
             foreach (var ac in acts)
             {
                 var a = ac.act;
-                UI.BtnAt(acts_r, ac.label, 18, () => Click(a), x, 0, ac.w, Row - 8, ac.on);
+                UI.BtnAt(actionsRow, ac.label, 18, () => Click(a), x, 0, ac.w, Row - 8, ac.on);
                 x += ac.w + Gap;
             }
 
             var hover = r.gameObject.AddComponent<RowHover>();
-            hover.Show = acts_r.gameObject;
+            hover.Show = actionsRow.gameObject;
             hover.Hide = who.gameObject;
             hover.Steam = steam;
             hover.Name = face;
@@ -740,7 +740,7 @@ namespace StraftatTournaments
 
         // Size the window and its content, then centre the window plus however far the player
         // dragged it.
-        private static float _both = W;
+        private static float _width = W;
 
         private static void Finish(ScrollParts s, Image frame, float width, float bodyH)
         {
@@ -750,8 +750,8 @@ namespace StraftatTournaments
             // A top-left pivot places the window by its corner. The offset below puts its centre
             // on the canvas centre.
             _window.pivot = new Vector2(0f, 1f);
-            _both = width;
-            _top = height;
+            _width = width;
+            _height = height;
             // The window's size may have changed, so the kept drag offset is clamped again for the
             // new size.
             _moved = ClampMove(_moved);
@@ -1164,14 +1164,14 @@ namespace StraftatTournaments
             Vector2 sz = _tip.sizeDelta;
             Vector2 c = new Vector2(Screen.width, Screen.height) / s;
             // The tip sits Section units to the right of and above the pointer.
-            float x = m.x + Section, yy = m.y + Section;
+            float x = m.x + Section, y = m.y + Section;
             // It flips to the pointer's left if it would pass 16 units from the right edge. On a
             // 1920-wide canvas with the pointer at 1700 and a 360-wide tip, 2084 > 1904, so x
             // becomes 1316.
             if (x + sz.x > c.x - 16f) x = m.x - Section - sz.x;
-            if (yy + sz.y > c.y - 16f) yy = m.y - Section - sz.y;
+            if (y + sz.y > c.y - 16f) y = m.y - Section - sz.y;
             // A 16-unit margin is also kept at the left and bottom edges after flipping.
-            _tip.anchoredPosition = new Vector2(Mathf.Max(16f, x), Mathf.Max(16f, yy));
+            _tip.anchoredPosition = new Vector2(Mathf.Max(16f, x), Mathf.Max(16f, y));
         }
 
         private sealed class MapHover : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler

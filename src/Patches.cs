@@ -106,15 +106,15 @@ internal static class Patches
             postfix: new HarmonyMethod(m, nameof(ItemPostfix)),
             finalizer: new HarmonyMethod(m, nameof(ItemFinalizer)));
         // A missing RPC only logs a warning, and the remaining patches are still applied.
-        foreach (var prefix2 in new[] { "RpcLogic___RunIntoLobby_3316948804",
+        foreach (var rpc in new[] { "RpcLogic___RunIntoLobby_3316948804",
                                         "RpcLogic___MenuAnimationObservers_1692629761",
                                         "RpcLogic___DressAboubiObservers_2497120398" })
         {
-            var code = AccessTools.Method(typeof(ClientInstance), prefix2);
+            var code = AccessTools.Method(typeof(ClientInstance), rpc);
             if (code != null)
                 h.Patch(code, prefix: new HarmonyMethod(m, nameof(PreviewPrefix)));
             else
-                TournamentPlugin.Log.LogWarning("Straftat Tournaments: no " + prefix2 + " in this game version");
+                TournamentPlugin.Log.LogWarning("Straftat Tournaments: no " + rpc + " in this game version");
         }
     }
     // this client hosts a lobby that has spectators
@@ -208,10 +208,10 @@ internal static class Patches
             }
             // The index wraps into range even when it is negative. With 4 points, idx 5 gives
             // point 1 and idx -1 gives point 3.
-            var p2 = points[((idx % points.Length) + points.Length) % points.Length];
+            var point = points[((idx % points.Length) + points.Length) % points.Length];
             // Only the point's yaw is kept, so the player spawns upright.
             _spawnAt.Invoke(__instance, new object[] { suitIndex, cigIndex,
-                p2.transform.position, Quaternion.Euler(0, p2.transform.eulerAngles.y, 0) });
+                point.transform.position, Quaternion.Euler(0, point.transform.eulerAngles.y, 0) });
             return false;
         }
         catch (Exception e)
@@ -225,9 +225,9 @@ internal static class Patches
     private static List<int> SpectatorIds()
     {
         _spectatorIds.Clear();
-        foreach (var kv in ClientInstance.playerInstances.Values)
-            if (kv != null && LobbyState.IsSpectator(kv.PlayerSteamID))
-                _spectatorIds.Add(kv.PlayerId);
+        foreach (var client in ClientInstance.playerInstances.Values)
+            if (client != null && LobbyState.IsSpectator(client.PlayerSteamID))
+                _spectatorIds.Add(client.PlayerId);
         return _spectatorIds;
     }
 
@@ -251,10 +251,10 @@ internal static class Patches
             if (LobbyState.Spectators.Count == 0) return;
             var sm = ScoreManager.Instance;
             var teams = new List<int>();
-            foreach (var kv in ClientInstance.playerInstances.Values)
+            foreach (var client in ClientInstance.playerInstances.Values)
             {
-                if (kv == null || LobbyState.IsSpectator(kv.PlayerSteamID)) continue;
-                var team = sm.GetTeamId(kv.PlayerId);
+                if (client == null || LobbyState.IsSpectator(client.PlayerSteamID)) continue;
+                var team = sm.GetTeamId(client.PlayerId);
                 if (!teams.Contains(team)) teams.Add(team);
             }
             // The result lists each team that has a player in it, once.
@@ -359,9 +359,9 @@ internal static class Patches
         var so = Settings.Instance;
         Sens(out var sx, out var sy);
         // For example, with sensitivity 2, a 10 px mouse move turns 2 degrees.
-        const float klass = 0.1f;
-        float yaw = d.x * sx * klass * (so != null && so.invertMouseX ? -1 : 1);
-        float pitch = d.y * sy * klass * (so != null && so.invertMouseY ? -1 : 1);
+        const float scale = 0.1f;
+        float yaw = d.x * sx * scale * (so != null && so.invertMouseX ? -1 : 1);
+        float pitch = d.y * sy * scale * (so != null && so.invertMouseY ? -1 : 1);
         var e = tr.eulerAngles;
         // eulerAngles gives pitch from 0 to 360, so 350 becomes -10 before clamping. The ±89 clamp
         // keeps the view from flipping over the top.

@@ -160,13 +160,13 @@ namespace StraftatTournaments
 
         static void FreeCam(KillCam cam, bool input)
         {
-            Transform cam_t = cam.transform;
+            Transform t = cam.transform;
             // While paused or chatting, the free camera stays still.
             if (!input) return;
 
             // Mouse turns the camera, the move keys move it, Q/E (or Ctrl/Space) drop and raise it,
             // the run key speeds it up.
-            Patches.Look(cam_t);
+            Patches.Look(t);
 
             Vector2 m = cam.move != null ? cam.move.ReadValue<Vector2>() : Vector2.zero;
             bool run = cam.run != null && cam.run.ReadValue<float>() > 0.1f;
@@ -177,7 +177,7 @@ namespace StraftatTournaments
             // 15 units a second, or 30 when running, scaled by frame time. The movement follows
             // the camera's own axes, so forward includes its pitch.
             float speed = (run ? 30f : 15f) * Time.deltaTime;
-            cam_t.Translate((cam_t.right * m.x + cam_t.up * rise + cam_t.forward * m.y) * speed, Space.World);
+            t.Translate((t.right * m.x + t.up * rise + t.forward * m.y) * speed, Space.World);
         }
 
         static void Texts(KillCam cam, PauseManager pm)
