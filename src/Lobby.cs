@@ -468,13 +468,13 @@ internal static class Lobby
 
         // Scale of the first visible fighter preview, reused for any fighter preview found hidden;
         // if none is visible, hidden ones stay hidden.
-        Vector3 medium = Vector3.zero;
+        Vector3 scale = Vector3.zero;
         foreach (ClientInstance c in ClientInstance.playerInstances.Values)
         {
-            AboubiPreviewLobby mirror = PreviewOf(lc, c);
-            if (mirror != null && !LobbyState.IsSpectator(c.PlayerSteamID) && mirror.transform.localScale != Vector3.zero)
+            AboubiPreviewLobby preview = PreviewOf(lc, c);
+            if (preview != null && !LobbyState.IsSpectator(c.PlayerSteamID) && preview.transform.localScale != Vector3.zero)
             {
-                medium = mirror.transform.localScale;
+                scale = preview.transform.localScale;
                 break;
             }
         }
@@ -496,9 +496,9 @@ internal static class Lobby
                 continue;
             }
 
-            if (p.transform.localScale == Vector3.zero && medium != Vector3.zero)
+            if (p.transform.localScale == Vector3.zero && scale != Vector3.zero)
             {
-                p.transform.localScale = medium;
+                p.transform.localScale = scale;
             }
         }
     }
